@@ -12,10 +12,12 @@ namespace Zenvatix.SimplSharp.CompanionLink
 {
     using System;
     using System.Collections.Generic;
+    using System.Net;
     using Crestron.SimplSharp;
     using Crestron.SimplSharp.CrestronSockets;
     using Zenvatix.Licensing;
     using Zenvatix.Protocol.CompanionLink;
+    using telbetia;
 
     /// <summary>
     /// Provides an API class for apple to Control Apple TV devices...
@@ -271,6 +273,7 @@ namespace Zenvatix.SimplSharp.CompanionLink
 
             // Text and focus go both to the internal callback and to the public TextFocusChanged
             // event, in that order.
+            this.SignalAppleTvText(text);
             Raise(this.textFocusCallback, text, focus);
             Raise(this.TextFocusChanged, text, focus);
         }
@@ -839,8 +842,8 @@ namespace Zenvatix.SimplSharp.CompanionLink
                             // that follows the start is missed.
                             this.mSession.SetLogCallback(this.LogDebug);
                             this.mSession.SetTextInputChanged(this.SignalAppleTvText);
-                            this.mSession.SetAppsChanged(this.OnSessionStateChanged);
-                            this.mSession.SetAppListChanged(this.OnAppListChanged);
+                            this.mSession.SetConnectionChanged(this.OnSessionStateChanged);
+                            this.mSession.SetAppsChanged(this.OnAppListChanged);
                             this.mSession.SetPowerChanged(this.SignalAppleTvPowerState);
                             this.mSession.SetNowPlayingChanged(this.SignalNowPlayingStatus);
 
@@ -1373,16 +1376,14 @@ namespace Zenvatix.SimplSharp.CompanionLink
         {
             // Snapshots every flag at once, so listeners get a consistent view rather than
             // separate updates.
-            var status = new ClientStatus
-            {
-                ConfigIsOk = this.ConfigIsOk,
-                InTrialMode = this.InTrialMode,
-                LicenceIsOk = this.LicenceIsOk,
-                AppleTvFound = this.AppleTvFound,
-                AppleTvConnected = this.AppleTvConnected,
-                AppleTvVerified = this.AppleTvVerified,
-                AppleTvActive = this.AppleTvActive,
-            };
+            var status = new ClientStatus();
+            status.SetConfigIsOk(this.ConfigIsOk);
+            status.SetInTrialMode(this.InTrialMode);
+            status.SetLicenceIsOk(this.LicenceIsOk);
+            status.SetAppleTvFound(this.AppleTvFound);
+            status.SetAppleTvConnected(this.AppleTvConnected);
+            status.SetAppleTvVerified(this.AppleTvVerified);
+            status.SetAppleTvActive(this.AppleTvActive);
 
             Raise(this.statusChanged, status);
         }

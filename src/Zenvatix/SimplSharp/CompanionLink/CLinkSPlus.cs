@@ -47,18 +47,18 @@ namespace Zenvatix.SimplSharp.CompanionLink
 
                     // All handlers and the logger are attached before Identify, so any callback
                     // raised from then on already has a target.
-                    this._client.UpdateCallBack = new Action<ClientStatus>(this.OnStatusChanged);
-                    this._client.TvQty = new Action<int>(this.OnAppListUpdated);
-                    this._client.UpdateTextEntry = new Action<string, bool>(this.OnCurrentTextChanged);
-                    this._client.UpdatePower = new Action<PowerStatus>(this.OnPowerUpdated);
-                    this._client.UpdateIsPlaying = new Action<bool>(this.OnNowPlayingIsPlayingChanged);
+                    this._client.statusChanged = new Action<ClientStatus>(this.OnStatusChanged);
+                    this._client.appCountChanged = new Action<int>(this.OnAppListUpdated);
+                    this._client.textFocusCallback = new Action<string, bool>(this.OnCurrentTextChanged);
+                    this._client.powerChanged = new Action<PowerStatus>(this.OnPowerUpdated);
+                    this._client.isPlayingChanged = new Action<bool>(this.OnNowPlayingIsPlayingChanged);
 
-                    this._client.UpdateIsPaused = new Action<bool>(this.OnNowPlayingIsPausedChanged);
-                    this._client.UpdateNotPlaying = new Action<bool>(this.OnNowPlayingNotPlayingChanged);
-                    this._client.UpdateRunTime = new Action<string>(this.OnNowPlayingDurationChanged);
-                    this._client.UpdatePlayTime = new Action<string>(this.OnNowPlayingPositionChanged);
-                    this._client.UpdateMediaItemTitle = new Action<string>(this.OnNowPlayingTitleChanged);
-                    this._client.UpdateImageUrl = new Action<string>(this.OnNowPlayingImageUrlChanged);
+                    this._client.isPausedChanged = new Action<bool>(this.OnNowPlayingIsPausedChanged);
+                    this._client.notPlayingChanged = new Action<bool>(this.OnNowPlayingNotPlayingChanged);
+                    this._client.durationChanged = new Action<string>(this.OnNowPlayingDurationChanged);
+                    this._client.positionChanged = new Action<string>(this.OnNowPlayingPositionChanged);
+                    this._client.titleChanged = new Action<string>(this.OnNowPlayingTitleChanged);
+                    this._client.imageUrlChanged = new Action<string>(this.OnNowPlayingImageUrlChanged);
 
                     this._client.Logger = this.Logger;
                     // Identify runs inside the lock, so a concurrent Initialise waits until it
@@ -193,7 +193,7 @@ namespace Zenvatix.SimplSharp.CompanionLink
 
         public void RefreshAppList()
         {
-            this._client.UpdateAppList();
+            this._client.RefreshAppList();
         }
 
         /// <summary>
