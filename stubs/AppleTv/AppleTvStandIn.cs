@@ -18,7 +18,7 @@ namespace AppleTv
         private const string ServiceName = "_companion-link._tcp.local";
 
         /// <summary>A blank 1x1 PNG, the artwork of whatever plays.</summary>
-        private static readonly byte[] PlaceholderArtwork = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAAAAAA6fptVAAAACklEQVR4nGP4DwABAQEAsTj2FAAAAABJRU5ErkJggg==");
+        public static readonly byte[] PlaceholderArtwork = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAAAAAA6fptVAAAACklEQVR4nGP4DwABAQEAsTj2FAAAAABJRU5ErkJggg==");
 
         private readonly string identifier;
         private readonly byte[] privateKey = new byte[KeyHelper.PrivateKeySize];
