@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -23,9 +24,9 @@ namespace Zenvatix.Tests
     /// </summary>
     internal static class Bench
     {
-        public const string Name = "Living Room";
-        public const string UnkeyedName = "Bedroom";
-        public const string LicencePath = @"\user\Zenvatix\licence.json";
+        public static readonly string Name = "Living Room";
+        public static readonly string UnkeyedName = "Bedroom";
+        public static readonly string LicencePath = @"\user\Zenvatix\licence.json";
 
         public static readonly Dictionary<string, string> Apps = new Dictionary<string, string>
         {
@@ -92,11 +93,12 @@ namespace Zenvatix.Tests
             }
         }
 
-        public static bool Logged(string line)
+        /// <summary>How many times the device logged the line.</summary>
+        public static int Count(string line)
         {
             lock (Device.Log)
             {
-                return Device.Log.Contains(line);
+                return Device.Log.Count(l => l == line);
             }
         }
     }
