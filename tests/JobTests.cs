@@ -46,6 +46,7 @@ namespace Zenvatix.Tests
             Assert.Equal("1", this.module["UpdateAppleTvConnected"]);
             Assert.Equal("1", this.module["UpdateAppleTvVerified"]);
             Assert.Equal("1", this.module["UpdateAppleTvSessionActive"]);
+            Bench.Until(() => Bench.Count("NoOp received") > 0, "the answer to the device's keep-alive");
         }
 
         [Fact]

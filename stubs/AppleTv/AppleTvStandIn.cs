@@ -316,6 +316,9 @@ namespace AppleTv
                 {
                     case "_sessionStart":
                         this.Reply(requestId, new Dictionary<string, object> { { "_sid", new Random().Next() } });
+
+                        // A keep-alive, sent in the clear; the client answers it with a sealed NoOp.
+                        this.__n31ea628ae1ecca2ad8a33e08(M0.f(M0.af.NoOp, new byte[0]));
                         break;
                     case "_systemInfo":
                         this.Reply(requestId, new Dictionary<string, object> { { "name", this.device.Name }, { "model", "AppleTV" } });
