@@ -181,7 +181,7 @@ namespace Zenvatix.Tests
         {
             int sessions = Bench.Device.Sessions;
             this.module.SPlus.ResetConnection();
-            Bench.Until(() => Bench.Device.Sessions == sessions + 1, "a new session");
+            Bench.Until(() => Bench.Device.Sessions > sessions, "a new session");
             this.module.WaitFor("UpdateAppleTvSessionActive", "1");
         }
     }

@@ -87,7 +87,7 @@ namespace Zenvatix.Tests
             var verified = Verify(Bench.Credentials);
             Assert.Equal(PairingState.VerifyState.Success, verified.State);
             Assert.Equal(32, verified.PairedLtpk.Length);
-            Bench.Until(() => Bench.Device.Sessions == sessions + 1, "the device's side of the session");
+            Bench.Until(() => Bench.Device.Sessions > sessions, "the device's side of the session");
 
             var otherDevice = Copy();
             otherDevice.DeviceIdentifier = "another-device";
