@@ -15,7 +15,7 @@ namespace Zenvatix.Tests
         public ConnectedClient()
         {
             this.Client.Identify(Bench.Name, Bench.LicencePath);
-            Bench.Until(() => this.Client.AppleTvActive && this.Client.AppListCount == 3, "an active session");
+            Bench.Until(() => this.Client.AppleTvActive && this.Client.AppListCount == 3 && this.Client.TextFocus, "an active session");
         }
 
         public void Dispose()

@@ -16,6 +16,7 @@ namespace Zenvatix.Tests
         {
             this.Module.WaitFor("UpdateAppleTvSessionActive", "1");
             this.Module.WaitFor("UpdateAppList", "3");
+            this.Module.WaitFor("UpdateTextFocus", "1");
         }
 
         public void Dispose()
