@@ -60,8 +60,7 @@ namespace Zenvatix.Protocol.CompanionLink
 
             byte[] identifier = Encoding.UTF8.GetBytes(this.credentials.ClientIdentifier);
             byte[] privateKey = new byte[KeyHelper.PrivateKeySize];
-            Buffer.BlockCopy(this.credentials.ClientSeed, 0, privateKey, 0, KeyHelper.SeedSize);
-            Buffer.BlockCopy(KeyHelper.DerivePublicKey(this.credentials.ClientSeed), 0, privateKey, KeyHelper.SeedSize, KeyHelper.PublicKeySize);
+            U.f(new byte[KeyHelper.PublicKeySize], 0, privateKey, 0, this.credentials.ClientSeed, 0);
             byte[] signature = KeyHelper.Sign(Concat(this.ephemeralPublic, identifier, this.devicePublic), privateKey);
             byte[] sealedText = I.f(this.sessionKey, new byte[0], Tlv8.Encode(Tlv8.Identifier, identifier, Tlv8.Signature, signature), Nonce("PV-Msg03"));
 
