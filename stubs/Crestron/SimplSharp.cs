@@ -70,7 +70,6 @@ namespace Crestron.SimplSharp
                 ErrorLog.Error("Unhandled exception in callback: {0}", ex);
             }
         }
-
     }
 
     public enum eDevicePlatform
