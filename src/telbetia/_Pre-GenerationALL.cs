@@ -1222,9 +1222,9 @@ namespace telbetia
 
         /// <summary>
         /// Decrypts and decodes one frame, then chooses between request replies and events by the
-        /// _x field. A reply with an int _x is matched through TakeRequest and continues the
-        /// startup chain by type. Replies to requests not handled here, and ids no longer pending,
-        /// fall through to ProcessEvent. Decoding or handling errors are logged with a hex dump,
+        /// _x field; a frame without one is an event. A reply with an int _x is matched through
+        /// TakeRequest and continues the startup chain by type. Replies to requests not handled
+        /// here, and ids no longer pending, fall through to ProcessEvent. Decoding or handling errors are logged with a hex dump,
         /// and callbacks that throw are logged the same way.
         /// </summary>
         public void ProcessFrame(byte[] frame)
@@ -1336,6 +1336,11 @@ namespace telbetia
                                 break;
                             }
                     }
+                }
+                else
+                {
+                    // A frame without an _x is an unsolicited event.
+                    this.ProcessEvent(strs);
                 }
             }
             catch (Exception exception3)

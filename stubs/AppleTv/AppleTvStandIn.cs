@@ -298,9 +298,16 @@ namespace AppleTv
                 this.Send(new Dictionary<string, object> { { "_c", content }, { "_t", 3 }, { "_x", requestId } });
             }
 
-            private void Event(string name, Dictionary<string, object> content)
+            /// <summary>An event with an _x of its own when numbered, without one when not.</summary>
+            private void Event(string name, Dictionary<string, object> content, bool numbered)
             {
-                this.Send(new Dictionary<string, object> { { "_i", name }, { "_c", content }, { "_t", 1 }, { "_x", Interlocked.Increment(ref this.device.eventId) } });
+                var message = new Dictionary<string, object> { { "_i", name }, { "_c", content }, { "_t", 1 } };
+                if (numbered)
+                {
+                    message.Add("_x", Interlocked.Increment(ref this.device.eventId));
+                }
+
+                this.Send(message);
             }
 
             private void Handle(Dictionary<string, object> message)
@@ -359,7 +366,7 @@ namespace AppleTv
 
             /// <summary>
             /// Logs each press and release; a press of Sleep, Wake or Screensaver changes the power
-            /// state, and one of PlayPause flips playing and paused.
+            /// state (told in an event without _x), and one of PlayPause flips playing and paused.
             /// </summary>
             private void Press(HidCommand button, bool pressed)
             {
@@ -373,7 +380,7 @@ namespace AppleTv
                 if (power.HasValue)
                 {
                     this.device.Power = power.Value;
-                    this.Event("TVSystemStatus", new Dictionary<string, object> { { "state", (int)power.Value } });
+                    this.Event("TVSystemStatus", new Dictionary<string, object> { { "state", (int)power.Value } }, false);
                 }
                 else if (button == HidCommand.PlayPause && this.device.Playing != null)
                 {
@@ -405,7 +412,7 @@ namespace AppleTv
 
             private void NowPlaying(NowPlayingInfo info)
             {
-                this.Event("NowPlayingInfo", new Dictionary<string, object> { { "NowPlayingInfoKey", V.f(L.R(info)) } });
+                this.Event("NowPlayingInfo", new Dictionary<string, object> { { "NowPlayingInfoKey", V.f(L.R(info)) } }, true);
             }
         }
     }

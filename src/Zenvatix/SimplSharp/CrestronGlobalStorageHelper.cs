@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Crestron.SimplSharp.CrestronDataStore;
 using Newtonsoft.Json;
 
@@ -163,8 +164,8 @@ namespace Zenvatix.SimplSharp
 
         /// <summary>
         /// Null or empty stored text gives new DateTime(), the type's minimum value. Other text
-        /// goes through DateTime.Parse with the current culture and throws FormatException if it
-        /// cannot be read.
+        /// goes through DateTime.Parse with the invariant culture, keeping the stored kind, and throws
+        /// FormatException if it cannot be read.
         /// </summary>
         protected DateTime GetDateTime(string key)
         {
@@ -176,7 +177,7 @@ namespace Zenvatix.SimplSharp
             }
             else
             {
-                return DateTime.Parse(value);
+                return DateTime.Parse(value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
             }
         }
         #endregion
@@ -346,13 +347,12 @@ namespace Zenvatix.SimplSharp
         }
 
         /// <summary>
-        /// Written in the current culture's default ToString format, which drops fractions of a
-        /// second: 10:15:30.750 reads back as 10:15:30. Reading under a different culture may fail
-        /// or give a different value.
+        /// Written in the round-trip ("o") format, so fractions of a second and the kind are kept
+        /// and any culture reads it back.
         /// </summary>
         protected void SetDateTime(string key, DateTime value)
         {
-            this.SetString(key, value.ToString());
+            this.SetString(key, value.ToString("o", CultureInfo.InvariantCulture));
         }
         #endregion
 

@@ -130,11 +130,11 @@ namespace Zenvatix.SimplSharp.CompanionLink
         /// </summary>
         public void Dispose()
         {
+            // The KeepAlive loop sees this at its next check, which can be up to 10 seconds later;
+            // a pass still running finds it cleared and opens no new client.
+            _stayConnected = false;
             CloseConnectionToAtv();
             KillTheWatch();
-
-            // The KeepAlive loop sees this at its next check, which can be up to 10 seconds later.
-            _stayConnected = false;
 
             KillLicences();
 
@@ -541,6 +541,7 @@ namespace Zenvatix.SimplSharp.CompanionLink
             try
             {
                 _connectionToAtvRefresh.Enter();
+                if (!_stayConnected) return;
 
                 var endPoint = new IPEndPoint(_atvIp, _atvPort);
                 
@@ -604,7 +605,7 @@ namespace Zenvatix.SimplSharp.CompanionLink
             // Every socket status change, whether connect or drop, clears the verified and active
             // flags. A new socket must pass pair verification again before any command is
             // accepted.
-            _atvSocketConnected = this._csiClient.ClientStatus == SocketStatus.SOCKET_STATUS_CONNECTED;
+            _atvSocketConnected = tcpClient.ClientStatus == SocketStatus.SOCKET_STATUS_CONNECTED;
             Log("Apple TV '{0}' is '{1}'", _atvName, clientSocketStatus);
             SetAppleTvVerified(false);
             SetAppleTvActive(false);

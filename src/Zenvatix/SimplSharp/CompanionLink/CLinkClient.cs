@@ -222,12 +222,13 @@ namespace Zenvatix.SimplSharp.CompanionLink
         /// </summary>
         public void Dispose()
         {
-            // Drops the session and socket first, so nothing is still talking to the device while
+            // Stops the poll loop only at its next wake-up, up to ten seconds later; a pass still
+            // running finds the flag cleared and opens no new socket.
+            this.mPolling = false;
+            // Then drops the session and socket, so nothing is still talking to the device while
             // timers, the provider and the image server are released.
             this.DisconnectClient();
             this.DisposeLicenceRefreshTimer();
-            // Stops the poll loop only at its next wake-up, up to ten seconds later.
-            this.mPolling = false;
             this.DisposeLicenceManifestProvider();
 
             if (this.mImagePath != null)
@@ -693,6 +694,11 @@ namespace Zenvatix.SimplSharp.CompanionLink
             try
             {
                 this.mTcpLock.Enter();
+                if (!this.mPolling)
+                {
+                    return;
+                }
+
                 var endPoint = new IPEndPoint(this.mAppleTvIp, this.mAppleTvPort);
                 this.mClient = new TCPClient(endPoint, 2000);
                 // The status handler is attached before connecting, so the connected event reaches
@@ -749,7 +755,7 @@ namespace Zenvatix.SimplSharp.CompanionLink
         {
             // Reads the client's own status rather than the status argument; the argument is used
             // only in the log line.
-            this.mIsTcpConnected = this.mClient.ClientStatus == SocketStatus.SOCKET_STATUS_CONNECTED;
+            this.mIsTcpConnected = client.ClientStatus == SocketStatus.SOCKET_STATUS_CONNECTED;
 
             this.Log(
                 "Apple TV '{0}' is '{1}'",
