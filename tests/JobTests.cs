@@ -110,15 +110,15 @@ namespace Zenvatix.Tests
             this.module.SPlus.Sleep(1);
             this.module.SPlus.Sleep(0);
             this.module.WaitFor("UpdatePowerAsleep", "1");
-            Assert.Equal("0", this.module["UpdatePowerAwake"]);
+            this.module.WaitFor("UpdatePowerAwake", "0");
             this.module.SPlus.Screensaver(1);
             this.module.SPlus.Screensaver(0);
             this.module.WaitFor("UpdatePowerScreensaver", "1");
-            Assert.Equal("0", this.module["UpdatePowerAsleep"]);
+            this.module.WaitFor("UpdatePowerAsleep", "0");
             this.module.SPlus.Wake(1);
             this.module.SPlus.Wake(0);
             this.module.WaitFor("UpdatePowerAwake", "1");
-            Assert.Equal("0", this.module["UpdatePowerScreensaver"]);
+            this.module.WaitFor("UpdatePowerScreensaver", "0");
         }
 
         [Fact]
@@ -127,10 +127,10 @@ namespace Zenvatix.Tests
             this.module.SPlus.LaunchAppByName("Movies");
             this.module.WaitFor("UpdateNowPlayingTitle", "Movies");
             this.module.WaitFor("UpdateNowPlayingIsPlaying", "1");
-            Assert.Equal("0", this.module["UpdateNowPlayingIsPaused"]);
-            Assert.Equal("0", this.module["UpdateNowPlayingNotPlaying"]);
-            Assert.Equal("1:00:00", this.module["UpdateNowPlayingDuration"]);
-            Assert.Equal("0:00:12", this.module["UpdateNowPlayingPosition"]);
+            this.module.WaitFor("UpdateNowPlayingIsPaused", "0");
+            this.module.WaitFor("UpdateNowPlayingNotPlaying", "0");
+            this.module.WaitFor("UpdateNowPlayingDuration", "1:00:00");
+            this.module.WaitFor("UpdateNowPlayingPosition", "0:00:12");
 
             this.module.SPlus.PlayPause(1);
             this.module.SPlus.PlayPause(0);
