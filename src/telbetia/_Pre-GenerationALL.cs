@@ -1224,8 +1224,8 @@ namespace telbetia
         /// Decrypts and decodes one frame, then chooses between request replies and events by the
         /// _x field; a frame without one is an event. A reply with an int _x is matched through
         /// TakeRequest and continues the startup chain by type. Replies to requests not handled
-        /// here, and ids no longer pending, fall through to ProcessEvent. Decoding or handling errors are logged with a hex dump,
-        /// and callbacks that throw are logged the same way.
+        /// here, and ids no longer pending, fall through to ProcessEvent. Decoding or handling
+        /// errors are logged with a hex dump, and callbacks that throw are logged the same way.
         /// </summary>
         public void ProcessFrame(byte[] frame)
         {

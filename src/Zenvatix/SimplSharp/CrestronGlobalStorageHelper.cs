@@ -164,8 +164,8 @@ namespace Zenvatix.SimplSharp
 
         /// <summary>
         /// Null or empty stored text gives new DateTime(), the type's minimum value. Other text
-        /// goes through DateTime.Parse with the invariant culture, keeping the stored kind, and throws
-        /// FormatException if it cannot be read.
+        /// goes through DateTime.Parse with the invariant culture, keeping the stored kind, and
+        /// throws FormatException if it cannot be read.
         /// </summary>
         protected DateTime GetDateTime(string key)
         {
