@@ -28,7 +28,7 @@ namespace Zenvatix.Tests
         private void Event(string name, Dictionary<string, object> content)
         {
             var message = new Dictionary<string, object> { { "_i", name }, { "_c", content }, { "_t", 1 }, { "_x", 1000001 } };
-            this.client.ProcessFrame(this.device.Encrypt(M0.af.E_OPACK, A.f(message)));
+            this.client.ProcessFrame(this.device.Encrypt(CompanionFrame.FrameType.E_OPACK, Opack.Encode(message)));
         }
 
         [Fact]
@@ -42,7 +42,7 @@ namespace Zenvatix.Tests
 
             this.client.StartTextInput("xyz");
 
-            var sent = (Dictionary<string, object>)A.f(this.device.Decrypt(Assert.Single(this.sink.Sent)));
+            var sent = (Dictionary<string, object>)Opack.Decode(this.device.Decrypt(Assert.Single(this.sink.Sent)));
             Assert.Equal("_tiC", sent["_i"]);
             M payload = V.f((byte[])((Dictionary<string, object>)sent["_c"])["_tiD"]);
             Assert.Equal(field, j.ij(payload));

@@ -8,16 +8,16 @@ using Zenvatix.Protocol.CompanionLink;
 namespace Zenvatix.Tests
 {
     /// <summary>A connection that keeps what is sent through it.</summary>
-    internal sealed class Sink : S0
+    internal sealed class Sink : IFrameConnection
     {
         public readonly List<byte[]> Sent = new List<byte[]>();
 
-        public void __n31ea628ae1ecca2ad8a33e08(byte[] data)
+        public void Send(byte[] data)
         {
             this.Sent.Add(data);
         }
 
-        public bool __n31ea628ae1ecca2ad8a33e08()
+        public bool IsConnected()
         {
             return true;
         }
@@ -45,7 +45,7 @@ namespace Zenvatix.Tests
 
         private static Dictionary<string, object> Carry(CompanionSession from, CompanionSession to, Dictionary<string, object> message)
         {
-            byte[] frame = from.Encrypt(M0.af.E_OPACK, A.f(message));
+            byte[] frame = from.Encrypt(CompanionFrame.FrameType.E_OPACK, Opack.Encode(message));
             var frames = new CompClient();
             var received = new List<byte[]>();
             frames.NewCompProtocolMessage += received.Add;
@@ -57,14 +57,14 @@ namespace Zenvatix.Tests
 
             Assert.Equal(frame, Assert.Single(received));
             Assert.Equal(CompClient.CompanionFrameType.E_OPACK, CompClient.GetCompanionFrameType(received[0]));
-            return (Dictionary<string, object>)A.f(to.Decrypt(received[0]));
+            return (Dictionary<string, object>)Opack.Decode(to.Decrypt(received[0]));
         }
 
         [Fact]
         public void SeveralFramesInOneReadComeOutOneByOne()
         {
-            byte[] first = M0.f(M0.af.NoOp, new byte[0]);
-            byte[] second = M0.f(M0.af.PV_Next, new byte[] { 9, 8, 7 });
+            byte[] first = CompanionFrame.Build(CompanionFrame.FrameType.NoOp, new byte[0]);
+            byte[] second = CompanionFrame.Build(CompanionFrame.FrameType.PV_Next, new byte[] { 9, 8, 7 });
             byte[] both = new byte[first.Length + second.Length];
             first.CopyTo(both, 0);
             second.CopyTo(both, first.Length);
@@ -84,7 +84,7 @@ namespace Zenvatix.Tests
             var client = new CompanionSession(new Sink(), Secret);
             var device = new CompanionSession(new Sink(), Secret);
             device.SwapKeys();
-            byte[] frame = client.Encrypt(M0.af.E_OPACK, A.f(new Dictionary<string, object> { { "_i", "_launchApp" } }));
+            byte[] frame = client.Encrypt(CompanionFrame.FrameType.E_OPACK, Opack.Encode(new Dictionary<string, object> { { "_i", "_launchApp" } }));
             frame[6] ^= 0x01;
 
             Assert.Throws<InvalidCipherTextException>(() => device.Decrypt(frame));
@@ -101,10 +101,10 @@ namespace Zenvatix.Tests
         [InlineData("4161", "a")]
         public void OpackScalarsHaveTheirDocumentedBytes(string hex, object value)
         {
-            byte[] encoded = A.f(new Dictionary<string, object> { { "v", value } });
+            byte[] encoded = Opack.Encode(new Dictionary<string, object> { { "v", value } });
 
             Assert.Equal("e14176" + hex.ToLowerInvariant(), Q0.hk(encoded));
-            Assert.Equal(value, ((Dictionary<string, object>)A.f(encoded))["v"]);
+            Assert.Equal(value, ((Dictionary<string, object>)Opack.Decode(encoded))["v"]);
         }
 
         [Fact]
@@ -112,7 +112,7 @@ namespace Zenvatix.Tests
         {
             // {"a": "xy", "b": <back-reference 0: "a">} and a list of data, an empty dictionary and
             // an 8-byte number.
-            var decoded = (Dictionary<string, object>)A.f(new byte[] { 0xE3, 0x41, 0x61, 0x42, 0x78, 0x79, 0x41, 0x62, 0xA0, 0x41, 0x6C, 0xD3, 0x72, 0x01, 0x02, 0xE0, 0x33, 0, 0, 0, 0, 1, 0, 0, 0 });
+            var decoded = (Dictionary<string, object>)Opack.Decode(new byte[] { 0xE3, 0x41, 0x61, 0x42, 0x78, 0x79, 0x41, 0x62, 0xA0, 0x41, 0x6C, 0xD3, 0x72, 0x01, 0x02, 0xE0, 0x33, 0, 0, 0, 0, 1, 0, 0, 0 });
             Assert.Equal("xy", decoded["a"]);
             Assert.Equal("a", decoded["b"]);
             var list = (List<object>)decoded["l"];
@@ -127,10 +127,10 @@ namespace Zenvatix.Tests
                 many.Add("k" + i, new[] { "SystemStatus", "_iMC" });
             }
 
-            byte[] encoded = A.f(many);
+            byte[] encoded = Opack.Encode(many);
             Assert.Equal(0xEF, encoded[0]);
             Assert.Equal(0x03, encoded[encoded.Length - 1]);
-            Assert.Equal(new List<object> { "SystemStatus", "_iMC" }, ((Dictionary<string, object>)A.f(encoded))["k14"]);
+            Assert.Equal(new List<object> { "SystemStatus", "_iMC" }, ((Dictionary<string, object>)Opack.Decode(encoded))["k14"]);
         }
     }
 }

@@ -200,7 +200,7 @@ namespace telbetia
 
         private byte[] decryptKey;
 
-        private S0 connection;
+        private IFrameConnection connection;
 
         /// <summary>
         /// Count of frames sent, starting at 0; each Encrypt call turns the current value into its
@@ -305,7 +305,7 @@ namespace telbetia
         /// Only derives keys and initialises state; nothing is sent until SendSessionStart is
         /// called, and both counters start at 0.
         /// </summary>
-        public CompanionSession(S0 connection, byte[] sharedSecret)
+        public CompanionSession(IFrameConnection connection, byte[] sharedSecret)
         {
             this.pendingRequests = new Dictionary<int, RequestType>();
             this.sendLock = new CCriticalSection();
@@ -342,10 +342,10 @@ namespace telbetia
 
         /// <summary>
         /// Builds a nonce from the send counter and a 4-byte header whose length is the payload
-        /// length plus 16, then passes them to I.f with the key. M0.f then wraps the result with
+        /// length plus 16, then passes them to I.f with the key. CompanionFrame.Build then wraps the result with
         /// the frame type. For example, the third frame sent uses counter 2.
         /// </summary>
-        public byte[] Encrypt(M0.af frameType, byte[] payload)
+        public byte[] Encrypt(CompanionFrame.FrameType frameType, byte[] payload)
         {
             ulong num;
 
@@ -355,18 +355,18 @@ namespace telbetia
             this.sendCounter = num + 1ul;
             byte[] numArray = this.MakeNonce(num);
             byte[] numArray1 = this.MakeHeader(frameType, (int)payload.Length + 16);
-            return M0.f(frameType, I.f(this.encryptKey, numArray1, payload, numArray));
+            return CompanionFrame.Build(frameType, I.f(this.encryptKey, numArray1, payload, numArray));
         }
 
         /// <summary>
-        /// Reads the frame type and body with M0, rebuilds the header from the body length as
+        /// Reads the frame type and body with CompanionFrame, rebuilds the header from the body length as
         /// received, and passes both to I.R with the receive-counter nonce. No lock is taken here,
         /// so frames must be fed in arrival order by one caller at a time.
         /// </summary>
         public byte[] Decrypt(byte[] frame)
         {
-            M0.af num = M0.f(frame);
-            byte[] numArray = M0.hf(frame);
+            CompanionFrame.FrameType num = CompanionFrame.ReadType(frame);
+            byte[] numArray = CompanionFrame.ReadPayload(frame);
             ulong num1;
 
             // The counter advances before I.R runs, so a frame that fails to decrypt still uses up
@@ -382,12 +382,12 @@ namespace telbetia
         /// Every outgoing frame goes through here; holding sendLock across Encrypt and the write
         /// keeps the counter order and the wire order the same when several threads send.
         /// </summary>
-        private void SendFrame(M0.af frameType, byte[] payload)
+        private void SendFrame(CompanionFrame.FrameType frameType, byte[] payload)
         {
             try
             {
                 this.sendLock.Enter();
-                this.connection.__n31ea628ae1ecca2ad8a33e08(this.Encrypt(frameType, payload));
+                this.connection.Send(this.Encrypt(frameType, payload));
             }
             finally
             {
@@ -419,7 +419,7 @@ namespace telbetia
         /// 0x0123 goes through the loop as [3]=0x23, then [2]=0x01, then stops, giving type, 00,
         /// 01, 23. Only three length bytes fit, so bits above 0xFFFFFF are dropped.
         /// </summary>
-        private byte[] MakeHeader(M0.af frameType, int length)
+        private byte[] MakeHeader(CompanionFrame.FrameType frameType, int length)
         {
             byte[] numArray = new byte[] { 0, 0, 0, 0 };
             int num = 3;
@@ -640,8 +640,8 @@ namespace telbetia
             strs2.Add("_sid", this.sessionId);
             strs1.Add(str, strs2);
             Dictionary<string, object> strs3 = strs;
-            byte[] numArray = A.f(strs3);
-            this.SendFrame(M0.af.E_OPACK, numArray);
+            byte[] numArray = Opack.Encode(strs3);
+            this.SendFrame(CompanionFrame.FrameType.E_OPACK, numArray);
         }
 
         /// <summary>
@@ -662,8 +662,8 @@ namespace telbetia
             strs2.Add("_sid", this.sessionId);
             strs1.Add(str, strs2);
             Dictionary<string, object> strs3 = strs;
-            byte[] numArray = A.f(strs3);
-            this.SendFrame(M0.af.E_OPACK, numArray);
+            byte[] numArray = Opack.Encode(strs3);
+            this.SendFrame(CompanionFrame.FrameType.E_OPACK, numArray);
         }
 
         public int GetAppCount()
@@ -735,8 +735,8 @@ namespace telbetia
             strs2.Add("ProtocolVersionKey", "1.2");
             strs1.Add(str, strs2);
             Dictionary<string, object> strs3 = strs;
-            byte[] numArray = A.f(strs3);
-            this.SendFrame(M0.af.E_OPACK, numArray);
+            byte[] numArray = Opack.Encode(strs3);
+            this.SendFrame(CompanionFrame.FrameType.E_OPACK, numArray);
             this.StartTvrcTimer();
         }
 
@@ -806,8 +806,8 @@ namespace telbetia
             strs.Add("_t", 2);
             strs.Add("_c", new Dictionary<string, object>());
             Dictionary<string, object> strs1 = strs;
-            byte[] numArray = A.f(strs1);
-            this.SendFrame(M0.af.E_OPACK, numArray);
+            byte[] numArray = Opack.Encode(strs1);
+            this.SendFrame(CompanionFrame.FrameType.E_OPACK, numArray);
         }
 
         public void RequestAppList()
@@ -1057,8 +1057,8 @@ namespace telbetia
             strs2.Add("_bundleID", bundleId);
             strs1.Add(str, strs2);
             Dictionary<string, object> strs3 = strs;
-            byte[] numArray = A.f(strs3);
-            this.SendFrame(M0.af.E_OPACK, numArray);
+            byte[] numArray = Opack.Encode(strs3);
+            this.SendFrame(CompanionFrame.FrameType.E_OPACK, numArray);
         }
 
         /// <summary>
@@ -1086,8 +1086,8 @@ namespace telbetia
             strs2.Add("_hidC", button);
             strs1.Add(str, strs2);
             Dictionary<string, object> strs3 = strs;
-            byte[] numArray = A.f(strs3);
-            this.SendFrame(M0.af.E_OPACK, numArray);
+            byte[] numArray = Opack.Encode(strs3);
+            this.SendFrame(CompanionFrame.FrameType.E_OPACK, numArray);
         }
 
         public void SendSystemInfoRequest()
@@ -1104,8 +1104,8 @@ namespace telbetia
             strs2.Add("_pubID", "Zenvatix");
             strs1.Add(str, strs2);
             Dictionary<string, object> strs3 = strs;
-            byte[] numArray = A.f(strs3);
-            this.SendFrame(M0.af.E_OPACK, numArray);
+            byte[] numArray = Opack.Encode(strs3);
+            this.SendFrame(CompanionFrame.FrameType.E_OPACK, numArray);
         }
 
         private void SendFetchAttentionState()
@@ -1117,8 +1117,8 @@ namespace telbetia
             strs.Add("_t", 2);
             strs.Add("_c", new Dictionary<string, object>());
             Dictionary<string, object> strs1 = strs;
-            byte[] numArray = A.f(strs1);
-            this.SendFrame(M0.af.E_OPACK, numArray);
+            byte[] numArray = Opack.Encode(strs1);
+            this.SendFrame(CompanionFrame.FrameType.E_OPACK, numArray);
         }
 
         private void SendTextInputStart()
@@ -1130,8 +1130,8 @@ namespace telbetia
             strs.Add("_t", 2);
             strs.Add("_c", new Dictionary<string, object>());
             Dictionary<string, object> strs1 = strs;
-            byte[] numArray = A.f(strs1);
-            this.SendFrame(M0.af.E_OPACK, numArray);
+            byte[] numArray = Opack.Encode(strs1);
+            this.SendFrame(CompanionFrame.FrameType.E_OPACK, numArray);
         }
 
         /// <summary>
@@ -1183,8 +1183,8 @@ namespace telbetia
                 strs2.Add("_tiD", V.f(j.R(this.textInputData, text)));
                 strs1.Add(str, strs2);
                 Dictionary<string, object> strs3 = strs;
-                byte[] numArray = A.f(strs3);
-                this.SendFrame(M0.af.E_OPACK, numArray);
+                byte[] numArray = Opack.Encode(strs3);
+                this.SendFrame(CompanionFrame.FrameType.E_OPACK, numArray);
             }
         }
 
@@ -1208,8 +1208,8 @@ namespace telbetia
             strs3.Add(str1, strArrays);
             strs1.Add(str, strs2);
             Dictionary<string, object> strs4 = strs;
-            byte[] numArray = A.f(strs4);
-            this.SendFrame(M0.af.E_OPACK, numArray);
+            byte[] numArray = Opack.Encode(strs4);
+            this.SendFrame(CompanionFrame.FrameType.E_OPACK, numArray);
         }
 
         /// <summary>
@@ -1217,7 +1217,7 @@ namespace telbetia
         /// </summary>
         public void SendNoOp()
         {
-            this.SendFrame(M0.af.NoOp, new byte[0]);
+            this.SendFrame(CompanionFrame.FrameType.NoOp, new byte[0]);
         }
 
         /// <summary>
@@ -1238,7 +1238,7 @@ namespace telbetia
             {
                 // A payload that does not decode to a dictionary leaves strs null, and the next
                 // line then throws into the catch below.
-                strs = A.f(numArray) as Dictionary<string, object>;
+                strs = Opack.Decode(numArray) as Dictionary<string, object>;
 
                 int? xD = null;
                 object obj;
@@ -1444,7 +1444,7 @@ namespace telbetia
 
         /// <summary>
         /// Does its work only on the first call. With disposing set, it stops the timer and, when
-        /// connection.__n31ea628ae1ecca2ad8a33e08 returns true, sends a session stop before
+        /// connection.IsConnected returns true, sends a session stop before
         /// dropping the connection. It then clears the request table and disposes both locks, so
         /// any later send, request or timer call throws NullReferenceException.
         /// </summary>
@@ -1457,7 +1457,7 @@ namespace telbetia
                     this.StopTvrcTimer();
                     // The session stop must be sent here, before sendLock is disposed further
                     // down, because SendFrame needs that lock.
-                    if (this.connection != null && this.connection.__n31ea628ae1ecca2ad8a33e08())
+                    if (this.connection != null && this.connection.IsConnected())
                     {
                         this.SendSessionStop();
                         this.connection = null;

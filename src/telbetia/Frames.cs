@@ -8,9 +8,9 @@ namespace telbetia
     /// <summary>
     /// Builds and reads Companion frames.
     /// </summary>
-    internal static class M0
+    internal static class CompanionFrame
     {
-        internal enum af : byte
+        internal enum FrameType : byte
         {
             NoOp = 1,
             PV_Start = 5,
@@ -21,7 +21,7 @@ namespace telbetia
 
         public const int HeaderSize = 4;
 
-        public static byte[] f(af frameType, byte[] payload)
+        public static byte[] Build(FrameType frameType, byte[] payload)
         {
             byte[] frame = new byte[HeaderSize + payload.Length];
             frame[0] = (byte)frameType;
@@ -32,22 +32,22 @@ namespace telbetia
             return frame;
         }
 
-        public static af f(byte[] frame)
+        public static FrameType ReadType(byte[] frame)
         {
-            return (af)frame[0];
+            return (FrameType)frame[0];
         }
 
         /// <summary>
         /// The payload length that a header (at offset in data) announces.
         /// </summary>
-        public static int hl(byte[] data, int offset)
+        public static int PayloadLength(byte[] data, int offset)
         {
             return data[offset + 1] << 16 | data[offset + 2] << 8 | data[offset + 3];
         }
 
-        public static byte[] hf(byte[] frame)
+        public static byte[] ReadPayload(byte[] frame)
         {
-            byte[] body = new byte[hl(frame, 0)];
+            byte[] body = new byte[PayloadLength(frame, 0)];
             Buffer.BlockCopy(frame, HeaderSize, body, 0, body.Length);
             return body;
         }
@@ -56,12 +56,12 @@ namespace telbetia
     /// <summary>
     /// The connection a session sends its frames through.
     /// </summary>
-    internal interface S0
+    internal interface IFrameConnection
     {
         /// <summary>Sends the bytes as they are.</summary>
-        void __n31ea628ae1ecca2ad8a33e08(byte[] data);
+        void Send(byte[] data);
 
         /// <summary>Whether the connection is up.</summary>
-        bool __n31ea628ae1ecca2ad8a33e08();
+        bool IsConnected();
     }
 }

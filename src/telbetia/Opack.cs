@@ -20,9 +20,9 @@ using System.Text;
 
 namespace telbetia
 {
-    internal static class A
+    internal static class Opack
     {
-        public static byte[] f(Dictionary<string, object> value)
+        public static byte[] Encode(Dictionary<string, object> value)
         {
             var stream = new MemoryStream();
             Write(stream, value);
@@ -33,7 +33,7 @@ namespace telbetia
         /// Decodes to dictionaries (string keys), lists, strings, byte[], bool, null, double, and
         /// integers as int where they fit, else long.
         /// </summary>
-        public static object f(byte[] data)
+        public static object Decode(byte[] data)
         {
             int offset = 0;
             return Read(data, ref offset, new List<object>());

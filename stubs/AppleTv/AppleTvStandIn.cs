@@ -177,7 +177,7 @@ namespace AppleTv
         /// <summary>
         /// One client's connection: pair-verify, then the encrypted session.
         /// </summary>
-        private sealed class Connection : S0
+        private sealed class Connection : IFrameConnection
         {
             private readonly AppleTvStandIn device;
             private readonly TcpClient client;
@@ -215,7 +215,7 @@ namespace AppleTv
                 this.device.Write("Connection closed");
             }
 
-            public void __n31ea628ae1ecca2ad8a33e08(byte[] data)
+            public void Send(byte[] data)
             {
                 lock (this.frames)
                 {
@@ -223,7 +223,7 @@ namespace AppleTv
                 }
             }
 
-            public bool __n31ea628ae1ecca2ad8a33e08()
+            public bool IsConnected()
             {
                 return this.client.Connected;
             }
@@ -239,7 +239,7 @@ namespace AppleTv
                         this.VerifyFinish(Tlv8.Decode(PairingState.Unwrap(CompClient.StripCompPrefix(frame))));
                         break;
                     case CompClient.CompanionFrameType.E_OPACK:
-                        this.Handle((Dictionary<string, object>)A.f(this.session.Decrypt(frame)));
+                        this.Handle((Dictionary<string, object>)Opack.Decode(this.session.Decrypt(frame)));
                         break;
                     case CompClient.CompanionFrameType.NoOp:
                         this.session.Decrypt(frame);
@@ -258,7 +258,7 @@ namespace AppleTv
                 byte[] id = Encoding.UTF8.GetBytes(this.device.identifier);
                 byte[] signature = KeyHelper.Sign(PairingState.Concat(this.ownPublic, id, this.clientPublic), this.device.privateKey);
                 byte[] sealedText = I.f(this.verifyKey, new byte[0], Tlv8.Encode(Tlv8.Identifier, id, Tlv8.Signature, signature), PairingState.Nonce("PV-Msg02"));
-                this.__n31ea628ae1ecca2ad8a33e08(PairingState.Wrap(M0.af.PV_Next, Tlv8.Encode(Tlv8.State, new byte[] { 2 }, Tlv8.PublicKey, this.ownPublic, Tlv8.EncryptedData, sealedText)));
+                this.Send(PairingState.Wrap(CompanionFrame.FrameType.PV_Next, Tlv8.Encode(Tlv8.State, new byte[] { 2 }, Tlv8.PublicKey, this.ownPublic, Tlv8.EncryptedData, sealedText)));
             }
 
             /// <summary>M3 in, M4 out: the client's signature must be the paired client's.</summary>
@@ -276,7 +276,7 @@ namespace AppleTv
                 }
 
                 this.device.Write("Pair-verify: {0}", verified ? "client verified" : "client refused");
-                this.__n31ea628ae1ecca2ad8a33e08(PairingState.Wrap(M0.af.PV_Next, verified ? Tlv8.Encode(Tlv8.State, new byte[] { 4 }) : Tlv8.Encode(Tlv8.State, new byte[] { 4 }, Tlv8.Error, new byte[] { 2 })));
+                this.Send(PairingState.Wrap(CompanionFrame.FrameType.PV_Next, verified ? Tlv8.Encode(Tlv8.State, new byte[] { 4 }) : Tlv8.Encode(Tlv8.State, new byte[] { 4 }, Tlv8.Error, new byte[] { 2 })));
                 if (verified)
                 {
                     this.session = new CompanionSession(this, this.sharedSecret);
@@ -289,7 +289,7 @@ namespace AppleTv
             {
                 lock (this.frames)
                 {
-                    this.__n31ea628ae1ecca2ad8a33e08(this.session.Encrypt(M0.af.E_OPACK, A.f(message)));
+                    this.Send(this.session.Encrypt(CompanionFrame.FrameType.E_OPACK, Opack.Encode(message)));
                 }
             }
 
@@ -325,7 +325,7 @@ namespace AppleTv
                         this.Reply(requestId, new Dictionary<string, object> { { "_sid", new Random().Next() } });
 
                         // A keep-alive, sent in the clear; the client answers it with a sealed NoOp.
-                        this.__n31ea628ae1ecca2ad8a33e08(M0.f(M0.af.NoOp, new byte[0]));
+                        this.Send(CompanionFrame.Build(CompanionFrame.FrameType.NoOp, new byte[0]));
                         break;
                     case "_systemInfo":
                         this.Reply(requestId, new Dictionary<string, object> { { "name", this.device.Name }, { "model", "AppleTV" } });

@@ -11,11 +11,11 @@ namespace Zenvatix.Protocol.CompanionLink
     {
         public enum CompanionFrameType
         {
-            NoOp = M0.af.NoOp,
-            PV_Start = M0.af.PV_Start,
-            PV_Next = M0.af.PV_Next,
-            U_OPACK = M0.af.U_OPACK,
-            E_OPACK = M0.af.E_OPACK,
+            NoOp = CompanionFrame.FrameType.NoOp,
+            PV_Start = CompanionFrame.FrameType.PV_Start,
+            PV_Next = CompanionFrame.FrameType.PV_Next,
+            U_OPACK = CompanionFrame.FrameType.U_OPACK,
+            E_OPACK = CompanionFrame.FrameType.E_OPACK,
         }
 
         private byte[] pending = new byte[0];
@@ -29,9 +29,9 @@ namespace Zenvatix.Protocol.CompanionLink
             Buffer.BlockCopy(data, 0, joined, this.pending.Length, length);
 
             int offset = 0;
-            while (joined.Length - offset >= M0.HeaderSize && joined.Length - offset >= M0.HeaderSize + M0.hl(joined, offset))
+            while (joined.Length - offset >= CompanionFrame.HeaderSize && joined.Length - offset >= CompanionFrame.HeaderSize + CompanionFrame.PayloadLength(joined, offset))
             {
-                byte[] frame = new byte[M0.HeaderSize + M0.hl(joined, offset)];
+                byte[] frame = new byte[CompanionFrame.HeaderSize + CompanionFrame.PayloadLength(joined, offset)];
                 Buffer.BlockCopy(joined, offset, frame, 0, frame.Length);
                 offset += frame.Length;
 
@@ -48,12 +48,12 @@ namespace Zenvatix.Protocol.CompanionLink
 
         public static CompanionFrameType GetCompanionFrameType(byte[] frame)
         {
-            return (CompanionFrameType)M0.f(frame);
+            return (CompanionFrameType)CompanionFrame.ReadType(frame);
         }
 
         public static byte[] StripCompPrefix(byte[] frame)
         {
-            return M0.hf(frame);
+            return CompanionFrame.ReadPayload(frame);
         }
     }
 }

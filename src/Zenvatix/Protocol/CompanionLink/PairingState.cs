@@ -55,7 +55,7 @@ namespace Zenvatix.Protocol.CompanionLink
             if (this.State != VerifyState.M3)
             {
                 this.State = VerifyState.M2;
-                return Wrap(M0.af.PV_Start, Tlv8.Encode(Tlv8.State, new byte[] { 1 }, Tlv8.PublicKey, this.ephemeralPublic));
+                return Wrap(CompanionFrame.FrameType.PV_Start, Tlv8.Encode(Tlv8.State, new byte[] { 1 }, Tlv8.PublicKey, this.ephemeralPublic));
             }
 
             byte[] identifier = Encoding.UTF8.GetBytes(this.credentials.ClientIdentifier);
@@ -65,7 +65,7 @@ namespace Zenvatix.Protocol.CompanionLink
             byte[] sealedText = I.f(this.sessionKey, new byte[0], Tlv8.Encode(Tlv8.Identifier, identifier, Tlv8.Signature, signature), Nonce("PV-Msg03"));
 
             this.State = VerifyState.M4;
-            return Wrap(M0.af.PV_Next, Tlv8.Encode(Tlv8.State, new byte[] { 3 }, Tlv8.EncryptedData, sealedText));
+            return Wrap(CompanionFrame.FrameType.PV_Next, Tlv8.Encode(Tlv8.State, new byte[] { 3 }, Tlv8.EncryptedData, sealedText));
         }
 
         /// <summary>
@@ -157,20 +157,20 @@ namespace Zenvatix.Protocol.CompanionLink
             return joined.ToArray();
         }
 
-        internal static byte[] Wrap(M0.af frameType, byte[] tlv)
+        internal static byte[] Wrap(CompanionFrame.FrameType frameType, byte[] tlv)
         {
             var message = new Dictionary<string, object> { { "_pd", tlv } };
-            if (frameType == M0.af.PV_Start)
+            if (frameType == CompanionFrame.FrameType.PV_Start)
             {
                 message.Add("_auTy", 4);
             }
 
-            return M0.f(frameType, A.f(message));
+            return CompanionFrame.Build(frameType, Opack.Encode(message));
         }
 
         internal static byte[] Unwrap(byte[] payload)
         {
-            return (byte[])((Dictionary<string, object>)A.f(payload))["_pd"];
+            return (byte[])((Dictionary<string, object>)Opack.Decode(payload))["_pd"];
         }
     }
 }

@@ -5,7 +5,7 @@ namespace Zenvatix.Protocol.CompanionLink
     /// <summary>
     /// The session's connection over a TCPClient.
     /// </summary>
-    internal class TcpCommunicator : S0
+    internal class TcpCommunicator : IFrameConnection
     {
         private readonly Crestron.SimplSharp.CrestronSockets.TCPClient client;
 
@@ -14,12 +14,12 @@ namespace Zenvatix.Protocol.CompanionLink
             this.client = client;
         }
 
-        public void __n31ea628ae1ecca2ad8a33e08(byte[] data)
+        public void Send(byte[] data)
         {
             this.client.SendData(data, data.Length);
         }
 
-        public bool __n31ea628ae1ecca2ad8a33e08()
+        public bool IsConnected()
         {
             return this.client.ClientStatus == Crestron.SimplSharp.CrestronSockets.SocketStatus.SOCKET_STATUS_CONNECTED;
         }
