@@ -103,7 +103,7 @@ namespace Zenvatix.Tests
         {
             byte[] encoded = Opack.Encode(new Dictionary<string, object> { { "v", value } });
 
-            Assert.Equal("e14176" + hex.ToLowerInvariant(), Q0.hk(encoded));
+            Assert.Equal("e14176" + hex.ToLowerInvariant(), Hex.Encode(encoded));
             Assert.Equal(value, ((Dictionary<string, object>)Opack.Decode(encoded))["v"]);
         }
 

@@ -315,13 +315,13 @@ namespace telbetia
             this.apps = new Dictionary<string, string>();
             this.appNames = new List<string>();
             this.connection = connection;
-            // Both keys are derived from the same first argument and shared secret by z.f, so they
-            // differ only by the label.
+            // Both keys are derived from the same first argument and shared secret by
+            // Hkdf.DeriveKey, so they differ only by the label.
             byte[] bytes = Encoding.UTF8.GetBytes("");
             byte[] numArray = Encoding.UTF8.GetBytes("ClientEncrypt-main");
             byte[] bytes1 = Encoding.UTF8.GetBytes("ServerEncrypt-main");
-            this.encryptKey = z.f(bytes, numArray, sharedSecret);
-            this.decryptKey = z.f(bytes, bytes1, sharedSecret);
+            this.encryptKey = Hkdf.DeriveKey(bytes, numArray, sharedSecret);
+            this.decryptKey = Hkdf.DeriveKey(bytes, bytes1, sharedSecret);
         }
 
         public Zenvatix.Protocol.CompanionLink.PowerStatus GetPowerStatus()
@@ -342,8 +342,9 @@ namespace telbetia
 
         /// <summary>
         /// Builds a nonce from the send counter and a 4-byte header whose length is the payload
-        /// length plus 16, then passes them to I.f with the key. CompanionFrame.Build then wraps the result with
-        /// the frame type. For example, the third frame sent uses counter 2.
+        /// length plus 16, then passes them to ChaChaPoly.Seal with the key. CompanionFrame.Build
+        /// then wraps the result with the frame type. For example, the third frame sent uses
+        /// counter 2.
         /// </summary>
         public byte[] Encrypt(CompanionFrame.FrameType frameType, byte[] payload)
         {
@@ -355,13 +356,13 @@ namespace telbetia
             this.sendCounter = num + 1ul;
             byte[] numArray = this.MakeNonce(num);
             byte[] numArray1 = this.MakeHeader(frameType, (int)payload.Length + 16);
-            return CompanionFrame.Build(frameType, I.f(this.encryptKey, numArray1, payload, numArray));
+            return CompanionFrame.Build(frameType, ChaChaPoly.Seal(this.encryptKey, numArray1, payload, numArray));
         }
 
         /// <summary>
-        /// Reads the frame type and body with CompanionFrame, rebuilds the header from the body length as
-        /// received, and passes both to I.R with the receive-counter nonce. No lock is taken here,
-        /// so frames must be fed in arrival order by one caller at a time.
+        /// Reads the frame type and body with CompanionFrame, rebuilds the header from the body
+        /// length as received, and passes both to ChaChaPoly.Open with the receive-counter nonce.
+        /// No lock is taken here, so frames must be fed in arrival order by one caller at a time.
         /// </summary>
         public byte[] Decrypt(byte[] frame)
         {
@@ -369,13 +370,13 @@ namespace telbetia
             byte[] numArray = CompanionFrame.ReadPayload(frame);
             ulong num1;
 
-            // The counter advances before I.R runs, so a frame that fails to decrypt still uses up
-            // its counter value.
+            // The counter advances before ChaChaPoly.Open runs, so a frame that fails to decrypt
+            // still uses up its counter value.
             num1 = this.receiveCounter;
             this.receiveCounter = num1 + 1ul;
             byte[] numArray1 = this.MakeNonce(num1);
             byte[] numArray2 = this.MakeHeader(num, (int)numArray.Length);
-            return I.R(this.decryptKey, numArray2, numArray, numArray1);
+            return ChaChaPoly.Open(this.decryptKey, numArray2, numArray, numArray1);
         }
 
         /// <summary>
@@ -1424,8 +1425,8 @@ namespace telbetia
         }
 
         /// <summary>
-        /// Writes a banner and then the hex form of the decrypted payload from Q0.hk, in chunks of
-        /// 64 characters; the last chunk may be shorter.
+        /// Writes a banner and then the hex form of the decrypted payload from Hex.Encode, in
+        /// chunks of 64 characters; the last chunk may be shorter.
         /// </summary>
         private static void LogProtocolError(string area, string message, byte[] data)
         {
@@ -1434,7 +1435,7 @@ namespace telbetia
             ErrorLog.Error(string.Concat("=== ", message, " ==="), new object[0]);
             // Math.Min in the loop below keeps the last Substring within the string, so a
             // 130-character dump gives lines of 64, 64 and 2 characters.
-            string hex = Q0.hk(data);
+            string hex = Hex.Encode(data);
             for (int i = 0; i < hex.Length; i = i + 64)
             {
                 ErrorLog.Error(hex.Substring(i, Math.Min(64, hex.Length - i)), new object[0]);
@@ -1636,8 +1637,8 @@ namespace telbetia
     }
 
     /// <summary>
-    /// Buffer sizes for the U.f key and signature routines; Sign checks its key against
-    /// PrivateKeySize.
+    /// Buffer sizes for the Ed25519Operations key and signature routines; Sign checks its key
+    /// against PrivateKeySize.
     /// </summary>
     internal static class KeyHelper
     {
@@ -1652,9 +1653,9 @@ namespace telbetia
         public readonly static int SecretSize = 32;
 
         /// <summary>
-        /// Rejects any private key that is not 64 bytes with ArgumentException before U.f is
-        /// called; U.f writes the 64-byte result into the new buffer, reading the whole message
-        /// from offset 0.
+        /// Rejects any private key that is not 64 bytes with ArgumentException before
+        /// Ed25519Operations.Sign is called; it writes the 64-byte result into the new buffer,
+        /// reading the whole message from offset 0.
         /// </summary>
         public static byte[] Sign(byte[] message, byte[] privateKey)
         {
@@ -1663,19 +1664,20 @@ namespace telbetia
             {
                 throw new ArgumentException("Private key is not of correct length");
             }
-            U.f(numArray, 0, message, 0, (int)message.Length, privateKey, 0);
+            Ed25519Operations.Sign(numArray, 0, message, 0, (int)message.Length, privateKey, 0);
             return numArray;
         }
 
         /// <summary>
-        /// U.f fills both a 32-byte public buffer and a 64-byte private buffer from the seed, and
-        /// only the public one is returned. The seed length is not checked here.
+        /// Ed25519Operations.CreateKeyPair fills both a 32-byte public buffer and a 64-byte private
+        /// buffer from the seed, and only the public one is returned. The seed length is not
+        /// checked here.
         /// </summary>
         public static byte[] DerivePublicKey(byte[] seed)
         {
             byte[] numArray = new byte[KeyHelper.PublicKeySize];
             byte[] numArray1 = new byte[KeyHelper.PrivateKeySize];
-            U.f(numArray, 0, numArray1, 0, seed, 0);
+            Ed25519Operations.CreateKeyPair(numArray, 0, numArray1, 0, seed, 0);
             return numArray;
         }
     }

@@ -14,9 +14,9 @@ namespace telbetia
     /// <summary>
     /// HKDF-SHA512, 32 bytes of output.
     /// </summary>
-    internal static class z
+    internal static class Hkdf
     {
-        public static byte[] f(byte[] salt, byte[] info, byte[] secret)
+        public static byte[] DeriveKey(byte[] salt, byte[] info, byte[] secret)
         {
             var hkdf = new HkdfBytesGenerator(new Sha512Digest());
             hkdf.Init(new HkdfParameters(secret, salt, info));
@@ -29,9 +29,9 @@ namespace telbetia
     /// <summary>
     /// ChaCha20-Poly1305 with a 12-byte nonce and a 16-byte tag after the sealed text.
     /// </summary>
-    internal static class I
+    internal static class ChaChaPoly
     {
-        public static byte[] f(byte[] key, byte[] aad, byte[] plain, byte[] nonce)
+        public static byte[] Seal(byte[] key, byte[] aad, byte[] plain, byte[] nonce)
         {
             return Run(true, key, aad, plain, nonce);
         }
@@ -39,7 +39,7 @@ namespace telbetia
         /// <summary>
         /// Opens sealed text; a tag that does not match throws InvalidCipherTextException.
         /// </summary>
-        public static byte[] R(byte[] key, byte[] aad, byte[] sealedText, byte[] nonce)
+        public static byte[] Open(byte[] key, byte[] aad, byte[] sealedText, byte[] nonce)
         {
             return Run(false, key, aad, sealedText, nonce);
         }
@@ -58,14 +58,14 @@ namespace telbetia
     /// <summary>
     /// Ed25519. A private key is 64 bytes: the 32-byte seed, then the public key.
     /// </summary>
-    internal static class U
+    internal static class Ed25519Operations
     {
-        public static void f(byte[] signature, int signatureOffset, byte[] message, int messageOffset, int messageLength, byte[] privateKey, int privateKeyOffset)
+        public static void Sign(byte[] signature, int signatureOffset, byte[] message, int messageOffset, int messageLength, byte[] privateKey, int privateKeyOffset)
         {
             Ed25519.Sign(privateKey, privateKeyOffset, privateKey, privateKeyOffset + 32, message, messageOffset, messageLength, signature, signatureOffset);
         }
 
-        public static void f(byte[] publicKey, int publicKeyOffset, byte[] privateKey, int privateKeyOffset, byte[] seed, int seedOffset)
+        public static void CreateKeyPair(byte[] publicKey, int publicKeyOffset, byte[] privateKey, int privateKeyOffset, byte[] seed, int seedOffset)
         {
             Ed25519.GeneratePublicKey(seed, seedOffset, publicKey, publicKeyOffset);
             Buffer.BlockCopy(seed, seedOffset, privateKey, privateKeyOffset, 32);
@@ -75,18 +75,18 @@ namespace telbetia
         /// <summary>
         /// Whether the signature over the whole message is the public key's.
         /// </summary>
-        public static bool R(byte[] signature, byte[] message, byte[] publicKey)
+        public static bool Verify(byte[] signature, byte[] message, byte[] publicKey)
         {
             return signature.Length == 64 && publicKey.Length == 32 && Ed25519.Verify(signature, 0, publicKey, 0, message, 0, message.Length);
         }
     }
 
-    internal static class Q0
+    internal static class Hex
     {
         /// <summary>
         /// The bytes as lower-case hex, two characters each.
         /// </summary>
-        public static string hk(byte[] data)
+        public static string Encode(byte[] data)
         {
             var text = new StringBuilder(data.Length * 2);
             foreach (byte b in data)

@@ -37,7 +37,7 @@ namespace AppleTv
             this.Apps = new Dictionary<string, string>(apps);
             this.identifier = identifier;
             this.clientLtpk = clientLtpk;
-            U.f(new byte[KeyHelper.PublicKeySize], 0, this.privateKey, 0, seed, 0);
+            Ed25519Operations.CreateKeyPair(new byte[KeyHelper.PublicKeySize], 0, this.privateKey, 0, seed, 0);
             this.Power = PowerStatus.Awake;
             this.FieldText = string.Empty;
             this.listener = new TcpListener(IPAddress.Loopback, companionPort);
@@ -257,7 +257,7 @@ namespace AppleTv
                 this.verifyKey = PairingState.SessionKey(this.sharedSecret);
                 byte[] id = Encoding.UTF8.GetBytes(this.device.identifier);
                 byte[] signature = KeyHelper.Sign(PairingState.Concat(this.ownPublic, id, this.clientPublic), this.device.privateKey);
-                byte[] sealedText = I.f(this.verifyKey, new byte[0], Tlv8.Encode(Tlv8.Identifier, id, Tlv8.Signature, signature), PairingState.Nonce("PV-Msg02"));
+                byte[] sealedText = ChaChaPoly.Seal(this.verifyKey, new byte[0], Tlv8.Encode(Tlv8.Identifier, id, Tlv8.Signature, signature), PairingState.Nonce("PV-Msg02"));
                 this.Send(PairingState.Wrap(CompanionFrame.FrameType.PV_Next, Tlv8.Encode(Tlv8.State, new byte[] { 2 }, Tlv8.PublicKey, this.ownPublic, Tlv8.EncryptedData, sealedText)));
             }
 
@@ -267,8 +267,8 @@ namespace AppleTv
                 bool verified;
                 try
                 {
-                    var sealedPart = Tlv8.Decode(I.R(this.verifyKey, new byte[0], m3[Tlv8.EncryptedData], PairingState.Nonce("PV-Msg03")));
-                    verified = U.R(sealedPart[Tlv8.Signature], PairingState.Concat(this.clientPublic, sealedPart[Tlv8.Identifier], this.ownPublic), this.device.clientLtpk);
+                    var sealedPart = Tlv8.Decode(ChaChaPoly.Open(this.verifyKey, new byte[0], m3[Tlv8.EncryptedData], PairingState.Nonce("PV-Msg03")));
+                    verified = Ed25519Operations.Verify(sealedPart[Tlv8.Signature], PairingState.Concat(this.clientPublic, sealedPart[Tlv8.Identifier], this.ownPublic), this.device.clientLtpk);
                 }
                 catch (Exception)
                 {

@@ -60,9 +60,9 @@ namespace Zenvatix.Protocol.CompanionLink
 
             byte[] identifier = Encoding.UTF8.GetBytes(this.credentials.ClientIdentifier);
             byte[] privateKey = new byte[KeyHelper.PrivateKeySize];
-            U.f(new byte[KeyHelper.PublicKeySize], 0, privateKey, 0, this.credentials.ClientSeed, 0);
+            Ed25519Operations.CreateKeyPair(new byte[KeyHelper.PublicKeySize], 0, privateKey, 0, this.credentials.ClientSeed, 0);
             byte[] signature = KeyHelper.Sign(Concat(this.ephemeralPublic, identifier, this.devicePublic), privateKey);
-            byte[] sealedText = I.f(this.sessionKey, new byte[0], Tlv8.Encode(Tlv8.Identifier, identifier, Tlv8.Signature, signature), Nonce("PV-Msg03"));
+            byte[] sealedText = ChaChaPoly.Seal(this.sessionKey, new byte[0], Tlv8.Encode(Tlv8.Identifier, identifier, Tlv8.Signature, signature), Nonce("PV-Msg03"));
 
             this.State = VerifyState.M4;
             return Wrap(CompanionFrame.FrameType.PV_Next, Tlv8.Encode(Tlv8.State, new byte[] { 3 }, Tlv8.EncryptedData, sealedText));
@@ -86,7 +86,7 @@ namespace Zenvatix.Protocol.CompanionLink
                     this.devicePublic = message[Tlv8.PublicKey];
                     this.PairedLtpk = SharedSecret(this.ephemeralPrivate, this.devicePublic);
                     this.sessionKey = SessionKey(this.PairedLtpk);
-                    var sealedPart = Tlv8.Decode(I.R(this.sessionKey, new byte[0], message[Tlv8.EncryptedData], Nonce("PV-Msg02")));
+                    var sealedPart = Tlv8.Decode(ChaChaPoly.Open(this.sessionKey, new byte[0], message[Tlv8.EncryptedData], Nonce("PV-Msg02")));
                     byte[] identifier = sealedPart[Tlv8.Identifier];
                     if (Encoding.UTF8.GetString(identifier) != this.credentials.DeviceIdentifier)
                     {
@@ -94,7 +94,7 @@ namespace Zenvatix.Protocol.CompanionLink
                     }
                     else
                     {
-                        bool signed = U.R(sealedPart[Tlv8.Signature], Concat(this.devicePublic, identifier, this.ephemeralPublic), this.credentials.DeviceLtpk);
+                        bool signed = Ed25519Operations.Verify(sealedPart[Tlv8.Signature], Concat(this.devicePublic, identifier, this.ephemeralPublic), this.credentials.DeviceLtpk);
                         this.State = signed ? VerifyState.M3 : VerifyState.Failed;
                     }
                 }
@@ -133,7 +133,7 @@ namespace Zenvatix.Protocol.CompanionLink
         /// </summary>
         internal static byte[] SessionKey(byte[] sharedSecret)
         {
-            return z.f(Encoding.UTF8.GetBytes("Pair-Verify-Encrypt-Salt"), Encoding.UTF8.GetBytes("Pair-Verify-Encrypt-Info"), sharedSecret);
+            return Hkdf.DeriveKey(Encoding.UTF8.GetBytes("Pair-Verify-Encrypt-Salt"), Encoding.UTF8.GetBytes("Pair-Verify-Encrypt-Info"), sharedSecret);
         }
 
         /// <summary>
