@@ -35,7 +35,7 @@ namespace Zenvatix.Tests
         public void TextInputGivesTheFieldAndTheNewTextGoesToThatField()
         {
             byte[] field = Guid.NewGuid().ToByteArray();
-            this.Event("_tiStarted", new Dictionary<string, object> { { "_tiD", V.f(j.R(field, "abc")) } });
+            this.Event("_tiStarted", new Dictionary<string, object> { { "_tiD", BinaryPlist.Write(TextInputField.Create(field, "abc")) } });
 
             Assert.True(this.client.hasTextInput);
             Assert.Equal("abc", this.client.textInputId);
@@ -44,9 +44,9 @@ namespace Zenvatix.Tests
 
             var sent = (Dictionary<string, object>)Opack.Decode(this.device.Decrypt(Assert.Single(this.sink.Sent)));
             Assert.Equal("_tiC", sent["_i"]);
-            M payload = V.f((byte[])((Dictionary<string, object>)sent["_c"])["_tiD"]);
-            Assert.Equal(field, j.ij(payload));
-            Assert.Equal("xyz", j.f(payload));
+            PlistDictionary payload = BinaryPlist.Parse((byte[])((Dictionary<string, object>)sent["_c"])["_tiD"]);
+            Assert.Equal(field, TextInputField.GetSession(payload));
+            Assert.Equal("xyz", TextInputField.GetText(payload));
         }
 
         [Fact]
@@ -57,10 +57,10 @@ namespace Zenvatix.Tests
             info.Metadata.BundleId = "com.example.tv";
             info.Metadata.Duration = 1800;
             info.Metadata.TimeOffset = 5;
-            this.Event("NowPlayingInfo", new Dictionary<string, object> { { "NowPlayingInfoKey", V.f(L.R(info)) } });
+            this.Event("NowPlayingInfo", new Dictionary<string, object> { { "NowPlayingInfoKey", BinaryPlist.Write(NowPlayingUpdate.Create(info)) } });
             var elapsed = new NowPlayingInfo();
             elapsed.Metadata.TimeOffset = 65;
-            this.Event("NowPlayingInfo", new Dictionary<string, object> { { "NowPlayingInfoKey", V.f(L.R(elapsed)) } });
+            this.Event("NowPlayingInfo", new Dictionary<string, object> { { "NowPlayingInfoKey", BinaryPlist.Write(NowPlayingUpdate.Create(elapsed)) } });
 
             var now = this.client.nowPlaying;
             Assert.Equal(PlaybackStatus.Playing, now.Status);

@@ -211,8 +211,8 @@ namespace telbetia
         private ulong receiveCounter;
 
         /// <summary>
-        /// Field data returned by j.ij when text input starts; SendTextChange combines it with new
-        /// text, so no text can be sent while it is null.
+        /// Field data returned by TextInputField.GetSession when text input starts; SendTextChange
+        /// combines it with new text, so no text can be sent while it is null.
         /// </summary>
         private byte[] textInputData;
 
@@ -279,8 +279,8 @@ namespace telbetia
         private CCriticalSection requestLock;
 
         /// <summary>
-        /// Set from j.f when the box reports a field, and overwritten with the text sent by
-        /// ApplyText or by the pending-text path.
+        /// Set from TextInputField.GetText when the box reports a field, and overwritten with the
+        /// text sent by ApplyText or by the pending-text path.
         /// </summary>
         public string textInputId;
 
@@ -870,12 +870,12 @@ namespace telbetia
             {
                 try
                 {
-                    M textInput = V.f((byte[])obj);
-                    this.textInputData = j.ij(textInput);
-                    this.textInputId = j.f(textInput);
+                    PlistDictionary textInput = BinaryPlist.Parse((byte[])obj);
+                    this.textInputData = TextInputField.GetSession(textInput);
+                    this.textInputId = TextInputField.GetText(textInput);
                     this.hasTextInput = true;
-                    // Sends text queued by StartTextInput only once j.ij has produced field data,
-                    // because SendTextChange needs it.
+                    // Sends text queued by StartTextInput only once TextInputField.GetSession has
+                    // produced field data, because SendTextChange needs it.
                     if (this.pendingText != null && this.textInputData != null)
                     {
                         this.textInputId = this.pendingText;
@@ -901,7 +901,7 @@ namespace telbetia
 
         /// <summary>
         /// Unlike the start handler, it marks a field active even without _tiD data, and it keeps
-        /// the previous field data when j.ij returns null.
+        /// the previous field data when TextInputField.GetSession returns null.
         /// </summary>
         private void ProcessTextInputChanged(Dictionary<string, object> content)
         {
@@ -912,9 +912,9 @@ namespace telbetia
             {
                 try
                 {
-                    M textInput = V.f((byte[])obj);
-                    this.textInputId = j.f(textInput);
-                    numArray = j.ij(textInput);
+                    PlistDictionary textInput = BinaryPlist.Parse((byte[])obj);
+                    this.textInputId = TextInputField.GetText(textInput);
+                    numArray = TextInputField.GetSession(textInput);
                     if (numArray != null)
                     {
                         this.textInputData = numArray;
@@ -948,8 +948,8 @@ namespace telbetia
             {
                 try
                 {
-                    M info = V.f((byte[])obj);
-                    this.nowPlaying = NowPlayingInfo.Apply(this.nowPlaying, L.f(info));
+                    PlistDictionary info = BinaryPlist.Parse((byte[])obj);
+                    this.nowPlaying = NowPlayingInfo.Apply(this.nowPlaying, NowPlayingUpdate.Read(info));
                 }
                 catch (Exception exception1)
                 {
@@ -1181,7 +1181,7 @@ namespace telbetia
                 string str = "_c";
                 Dictionary<string, object> strs2 = new Dictionary<string, object>();
                 strs2.Add("_tiV", 1);
-                strs2.Add("_tiD", V.f(j.R(this.textInputData, text)));
+                strs2.Add("_tiD", BinaryPlist.Write(TextInputField.Create(this.textInputData, text)));
                 strs1.Add(str, strs2);
                 Dictionary<string, object> strs3 = strs;
                 byte[] numArray = Opack.Encode(strs3);

@@ -16,25 +16,25 @@ namespace telbetia
     /// <summary>
     /// A decoded property list dictionary, its values as strings, byte[], numbers and bools.
     /// </summary>
-    internal sealed class M
+    internal sealed class PlistDictionary
     {
-        public M(Dictionary<string, object> values)
+        public PlistDictionary(Dictionary<string, object> values)
         {
-            this.d = values;
+            this.Values = values;
         }
 
-        public readonly Dictionary<string, object> d;
+        public readonly Dictionary<string, object> Values;
 
         public object this[string key]
         {
             get
             {
                 object value;
-                return this.d.TryGetValue(key, out value) ? value : null;
+                return this.Values.TryGetValue(key, out value) ? value : null;
             }
         }
 
-        public double? n(string key)
+        public double? GetNumber(string key)
         {
             object value = this[key];
             return value == null ? (double?)null : System.Convert.ToDouble(value);
@@ -44,12 +44,12 @@ namespace telbetia
     /// <summary>
     /// Binary property lists, handed on to plist-cil.
     /// </summary>
-    internal static class V
+    internal static class BinaryPlist
     {
         /// <summary>
         /// Throws when the bytes are not a property list whose root is a dictionary.
         /// </summary>
-        public static M f(byte[] data)
+        public static PlistDictionary Parse(byte[] data)
         {
             var root = PropertyListParser.Parse(data) as NSDictionary;
             if (root == null)
@@ -57,13 +57,13 @@ namespace telbetia
                 throw new InvalidDataException("The property list is not a dictionary");
             }
 
-            return new M((Dictionary<string, object>)root.ToObject());
+            return new PlistDictionary((Dictionary<string, object>)root.ToObject());
         }
 
-        public static byte[] f(M list)
+        public static byte[] Write(PlistDictionary list)
         {
             var root = new NSDictionary();
-            foreach (var entry in list.d)
+            foreach (var entry in list.Values)
             {
                 root.Add(entry.Key, NSObject.Wrap(entry.Value));
             }
@@ -75,14 +75,14 @@ namespace telbetia
     /// <summary>
     /// The text-input field's data.
     /// </summary>
-    internal static class j
+    internal static class TextInputField
     {
-        public static byte[] ij(M field)
+        public static byte[] GetSession(PlistDictionary field)
         {
             return field["sessionUUID"] as byte[];
         }
 
-        public static string f(M field)
+        public static string GetText(PlistDictionary field)
         {
             return field["text"] as string ?? string.Empty;
         }
@@ -90,25 +90,25 @@ namespace telbetia
         /// <summary>
         /// The payload that sets the text of the field with that session.
         /// </summary>
-        public static M R(byte[] session, string text)
+        public static PlistDictionary Create(byte[] session, string text)
         {
-            return new M(new Dictionary<string, object> { { "sessionUUID", session }, { "text", text } });
+            return new PlistDictionary(new Dictionary<string, object> { { "sessionUUID", session }, { "text", text } });
         }
     }
 
     /// <summary>
     /// The now-playing update.
     /// </summary>
-    internal static class L
+    internal static class NowPlayingUpdate
     {
-        public static NowPlayingInfo f(M update)
+        public static NowPlayingInfo Read(PlistDictionary update)
         {
             var info = new NowPlayingInfo();
-            info.Status = (PlaybackStatus)(int)(update.n("playbackState") ?? 0);
+            info.Status = (PlaybackStatus)(int)(update.GetNumber("playbackState") ?? 0);
             info.Metadata.Title = update["title"] as string;
             info.Metadata.BundleId = update["bundleIdentifier"] as string;
-            info.Metadata.Duration = update.n("duration");
-            info.Metadata.TimeOffset = update.n("elapsedTime");
+            info.Metadata.Duration = update.GetNumber("duration");
+            info.Metadata.TimeOffset = update.GetNumber("elapsedTime");
             info.ImageData = update["artworkData"] as byte[];
             return info;
         }
@@ -116,7 +116,7 @@ namespace telbetia
         /// <summary>
         /// The payload of an update carrying the fields that are set.
         /// </summary>
-        public static M R(NowPlayingInfo info)
+        public static PlistDictionary Create(NowPlayingInfo info)
         {
             var values = new Dictionary<string, object>();
             Put(values, "playbackState", info.Status == PlaybackStatus.None ? null : (object)(int)info.Status);
@@ -125,7 +125,7 @@ namespace telbetia
             Put(values, "duration", info.Metadata.Duration);
             Put(values, "elapsedTime", info.Metadata.TimeOffset);
             Put(values, "artworkData", info.ImageData);
-            return new M(values);
+            return new PlistDictionary(values);
         }
 
         private static void Put(Dictionary<string, object> values, string key, object value)

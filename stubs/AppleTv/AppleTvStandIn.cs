@@ -337,13 +337,13 @@ namespace AppleTv
                         this.Reply(requestId, this.device.Apps.ToDictionary(app => app.Key, app => (object)app.Value));
                         break;
                     case "_tiStart":
-                        this.Reply(requestId, new Dictionary<string, object> { { "_tiD", V.f(j.R(this.device.fieldSession, this.device.FieldText)) } });
+                        this.Reply(requestId, new Dictionary<string, object> { { "_tiD", BinaryPlist.Write(TextInputField.Create(this.device.fieldSession, this.device.FieldText)) } });
                         break;
                     case "_tiC":
-                        M field = V.f((byte[])c["_tiD"]);
-                        if (j.ij(field).SequenceEqual(this.device.fieldSession))
+                        PlistDictionary field = BinaryPlist.Parse((byte[])c["_tiD"]);
+                        if (TextInputField.GetSession(field).SequenceEqual(this.device.fieldSession))
                         {
-                            this.device.FieldText = j.f(field);
+                            this.device.FieldText = TextInputField.GetText(field);
                             this.device.Write("Text field: '{0}'", this.device.FieldText);
                         }
 
@@ -412,7 +412,7 @@ namespace AppleTv
 
             private void NowPlaying(NowPlayingInfo info)
             {
-                this.Event("NowPlayingInfo", new Dictionary<string, object> { { "NowPlayingInfoKey", V.f(L.R(info)) } }, true);
+                this.Event("NowPlayingInfo", new Dictionary<string, object> { { "NowPlayingInfoKey", BinaryPlist.Write(NowPlayingUpdate.Create(info)) } }, true);
             }
         }
     }
