@@ -18,20 +18,20 @@ using Zenvatix.Protocol.CompanionLink;
 namespace telbetia
 {
     /// <summary>
-    /// A list of R nodes that is itself an R, so lists can nest inside lists to form a tree that
+    /// A list of nodes that is itself a Node, so lists can nest inside lists to form a tree that
     /// DumpTree prints and Equals compares.
     /// </summary>
-    internal sealed class NodeList : R, IEnumerable<R>, IEnumerable
+    internal sealed class NodeList : Node, IEnumerable<Node>, IEnumerable
     {
         /// <summary>
         /// Keeps insertion order, which is the order used by the indexer, Equals and the indices
         /// that DumpTree prints.
         /// </summary>
-        protected List<R> items;
+        protected List<Node> items;
 
         public NodeList()
         {
-            this.items = new List<R>();
+            this.items = new List<Node>();
         }
 
         /// <summary>
@@ -42,7 +42,7 @@ namespace telbetia
             return this.items.Count;
         }
 
-        public R this[int index]
+        public Node this[int index]
         {
             get
             {
@@ -54,18 +54,18 @@ namespace telbetia
             }
         }
 
-        public void Add(R node)
+        public void Add(Node node)
         {
             this.items.Add(node);
         }
 
         /// <summary>
-        /// Enumerates through an S built over the live item list, so the foreach loops in this
-        /// class and outside it see the current items.
+        /// Enumerates through a NodeEnumerator built over the live item list, so the foreach loops
+        /// in this class and outside it see the current items.
         /// </summary>
-        public IEnumerator<R> GetEnumerator()
+        public IEnumerator<Node> GetEnumerator()
         {
-            return new S(this.items);
+            return new NodeEnumerator(this.items);
         }
 
         IEnumerator System.Collections.IEnumerable.GetEnumerator()
@@ -84,20 +84,21 @@ namespace telbetia
 
         /// <summary>
         /// Prints one line per child, indented by indent spaces, with the child's position as
-        /// two-digit hex and its type name. NodeList and c children get a trailing colon and
-        /// recurse with indent + 2. Other children get " =&gt; 'value'" taken from ToString. For
-        /// example, the eleventh child at indent 2 that is a NodeList prints "   [0A] NodeList:"
-        /// and its own children follow at indent 4. Positions above 0xFF print with three digits.
+        /// two-digit hex and its type name. NodeList and KeyedNode children get a trailing colon
+        /// and recurse with indent + 2. Other children get " =&gt; 'value'" taken from ToString.
+        /// For example, the eleventh child at indent 2 that is a NodeList prints "   [0A]
+        /// NodeList:" and its own children follow at indent 4. Positions above 0xFF print with
+        /// three digits.
         /// </summary>
         public override string DumpTree(int indent)
         {
             StringBuilder stringBuilder = new StringBuilder();
             int num = 0;
-            foreach (R node in this.items)
+            foreach (Node node in this.items)
             {
-                // Only these two types are treated as containers; any other R is printed as a
+                // Only these two types are treated as containers; any other Node is printed as a
                 // single leaf line.
-                if (node is NodeList || node is c)
+                if (node is NodeList || node is KeyedNode)
                 {
                     StringBuilder stringBuilders = stringBuilder;
                     string str = "{0} [{1:X02}] {2}:\n";
@@ -121,10 +122,10 @@ namespace telbetia
 
         /// <summary>
         /// Two lists are equal only when both are NodeList, have the same count and each pair of
-        /// items at the same position is equal under R.Equals. Order therefore matters, and any
+        /// items at the same position is equal under Node.Equals. Order therefore matters, and any
         /// non-NodeList argument, null included, gives false.
         /// </summary>
-        public override bool Equals(R other)
+        public override bool Equals(Node other)
         {
             NodeList list = other as NodeList;
             if (list != null)
@@ -1526,10 +1527,10 @@ namespace telbetia
     }
 
     /// <summary>
-    /// Wraps a single value as an R leaf; DumpTree in NodeList prints it through ToString. A null
+    /// Wraps a single value as a Node leaf; DumpTree in NodeList prints it through ToString. A null
     /// value makes ToString and Equals throw.
     /// </summary>
-    internal sealed class ValueBox<T> : R
+    internal sealed class ValueBox<T> : Node
     {
         private T value;
 
@@ -1555,9 +1556,9 @@ namespace telbetia
 
         /// <summary>
         /// Equal only to another ValueBox of the same T whose value compares equal by
-        /// object.Equals; other box types and other R kinds give false.
+        /// object.Equals; other box types and other Node kinds give false.
         /// </summary>
-        public override bool Equals(R other)
+        public override bool Equals(Node other)
         {
             ValueBox<T> box = other as ValueBox<T>;
             if (box == null || !box.GetValue().Equals((object)this.GetValue()))

@@ -8,33 +8,33 @@ using System.Text;
 namespace telbetia
 {
     /// <summary>
-    /// A node of the tree: containers print their children through DumpTree, and every node compares
-    /// to another node through Equals(R).
+    /// A node of the tree: containers print their children through DumpTree, and every node
+    /// compares to another node through Equals(Node).
     /// </summary>
-    internal abstract class R
+    internal abstract class Node
     {
         public virtual string DumpTree(int indent)
         {
             return new string(' ', indent) + this.ToString() + "\n";
         }
 
-        public abstract bool Equals(R other);
+        public abstract bool Equals(Node other);
     }
 
     /// <summary>
     /// Enumerates a list of nodes as it stands when each item is read.
     /// </summary>
-    internal sealed class S : IEnumerator<R>
+    internal sealed class NodeEnumerator : IEnumerator<Node>
     {
-        private readonly List<R> items;
+        private readonly List<Node> items;
         private int index = -1;
 
-        public S(List<R> items)
+        public NodeEnumerator(List<Node> items)
         {
             this.items = items;
         }
 
-        public R Current
+        public Node Current
         {
             get { return this.items[this.index]; }
         }
@@ -62,13 +62,13 @@ namespace telbetia
     /// <summary>
     /// A container of nodes under string keys, kept in the order they were added.
     /// </summary>
-    internal sealed class c : R
+    internal sealed class KeyedNode : Node
     {
-        private readonly List<KeyValuePair<string, R>> entries = new List<KeyValuePair<string, R>>();
+        private readonly List<KeyValuePair<string, Node>> entries = new List<KeyValuePair<string, Node>>();
 
-        public void Add(string key, R node)
+        public void Add(string key, Node node)
         {
-            this.entries.Add(new KeyValuePair<string, R>(key, node));
+            this.entries.Add(new KeyValuePair<string, Node>(key, node));
         }
 
         /// <summary>
@@ -79,7 +79,7 @@ namespace telbetia
             var text = new StringBuilder();
             foreach (var entry in this.entries)
             {
-                if (entry.Value is NodeList || entry.Value is c)
+                if (entry.Value is NodeList || entry.Value is KeyedNode)
                 {
                     text.AppendFormat("{0} {1}:\n", new string(' ', indent), entry.Key);
                     text.Append(entry.Value.DumpTree(indent + 2));
@@ -94,11 +94,12 @@ namespace telbetia
         }
 
         /// <summary>
-        /// Equal to another c with the same keys in the same order and equal nodes under them.
+        /// Equal to another KeyedNode with the same keys in the same order and equal nodes under
+        /// them.
         /// </summary>
-        public override bool Equals(R other)
+        public override bool Equals(Node other)
         {
-            c container = other as c;
+            KeyedNode container = other as KeyedNode;
             if (container == null || container.entries.Count != this.entries.Count)
             {
                 return false;
