@@ -27,7 +27,7 @@ namespace telbetia
         /// Keeps insertion order, which is the order used by the indexer, Equals and the indices
         /// that DumpTree prints.
         /// </summary>
-        protected List<Node> items;
+        private List<Node> items;
 
         public NodeList()
         {
@@ -93,28 +93,19 @@ namespace telbetia
         public override string DumpTree(int indent)
         {
             StringBuilder stringBuilder = new StringBuilder();
-            int num = 0;
+            int index = 0;
             foreach (Node node in this.items)
             {
                 // Only these two types are treated as containers; any other Node is printed as a
                 // single leaf line.
                 if (node is NodeList || node is KeyedNode)
                 {
-                    StringBuilder stringBuilders = stringBuilder;
-                    string str = "{0} [{1:X02}] {2}:\n";
-                    object[] objArray = new object[] { new string(' ', indent), num++, null };
-                    objArray[2] = node.GetType().Name;
-                    stringBuilders.AppendFormat(str, objArray);
+                    stringBuilder.AppendFormat("{0} [{1:X02}] {2}:\n", new string(' ', indent), index++, node.GetType().Name);
                     stringBuilder.Append(node.DumpTree(indent + 2));
                 }
                 else
                 {
-                    StringBuilder stringBuilders1 = stringBuilder;
-                    string str1 = "{0} [{1:X02}] {2} => '{3}'\n";
-                    object[] objArray1 = new object[] { new string(' ', indent), num++, null, null };
-                    objArray1[2] = node.GetType().Name;
-                    objArray1[3] = node.ToString();
-                    stringBuilders1.AppendFormat(str1, objArray1);
+                    stringBuilder.AppendFormat("{0} [{1:X02}] {2} => '{3}'\n", new string(' ', indent), index++, node.GetType().Name, node.ToString());
                 }
             }
             return stringBuilder.ToString();
@@ -186,7 +177,7 @@ namespace telbetia
         /// Holds the last accepted power state; ProcessSystemStatus updates it and raises
         /// powerChanged only when the value actually changes.
         /// </summary>
-        private Zenvatix.Protocol.CompanionLink.PowerStatus powerStatus;
+        private PowerStatus powerStatus;
 
         /// <summary>
         /// Source of request ids; RegisterRequest keeps it between 1 and int.MaxValue.
@@ -318,14 +309,14 @@ namespace telbetia
             this.connection = connection;
             // Both keys are derived from the same first argument and shared secret by
             // Hkdf.DeriveKey, so they differ only by the label.
-            byte[] bytes = Encoding.UTF8.GetBytes("");
-            byte[] numArray = Encoding.UTF8.GetBytes("ClientEncrypt-main");
-            byte[] bytes1 = Encoding.UTF8.GetBytes("ServerEncrypt-main");
-            this.encryptKey = Hkdf.DeriveKey(bytes, numArray, sharedSecret);
-            this.decryptKey = Hkdf.DeriveKey(bytes, bytes1, sharedSecret);
+            byte[] salt = Encoding.UTF8.GetBytes("");
+            byte[] clientInfo = Encoding.UTF8.GetBytes("ClientEncrypt-main");
+            byte[] serverInfo = Encoding.UTF8.GetBytes("ServerEncrypt-main");
+            this.encryptKey = Hkdf.DeriveKey(salt, clientInfo, sharedSecret);
+            this.decryptKey = Hkdf.DeriveKey(salt, serverInfo, sharedSecret);
         }
 
-        public Zenvatix.Protocol.CompanionLink.PowerStatus GetPowerStatus()
+        public PowerStatus GetPowerStatus()
         {
             return this.powerStatus;
         }
@@ -349,15 +340,12 @@ namespace telbetia
         /// </summary>
         public byte[] Encrypt(CompanionFrame.FrameType frameType, byte[] payload)
         {
-            ulong num;
-
             // The counter is taken and advanced before any work is done, so a failure later in
             // this method still uses up that counter value.
-            num = this.sendCounter;
-            this.sendCounter = num + 1ul;
-            byte[] numArray = this.MakeNonce(num);
-            byte[] numArray1 = this.MakeHeader(frameType, (int)payload.Length + 16);
-            return CompanionFrame.Build(frameType, ChaChaPoly.Seal(this.encryptKey, numArray1, payload, numArray));
+            ulong counter = this.sendCounter++;
+            byte[] nonce = this.MakeNonce(counter);
+            byte[] header = this.MakeHeader(frameType, payload.Length + 16);
+            return CompanionFrame.Build(frameType, ChaChaPoly.Seal(this.encryptKey, header, payload, nonce));
         }
 
         /// <summary>
@@ -367,17 +355,15 @@ namespace telbetia
         /// </summary>
         public byte[] Decrypt(byte[] frame)
         {
-            CompanionFrame.FrameType num = CompanionFrame.ReadType(frame);
-            byte[] numArray = CompanionFrame.ReadPayload(frame);
-            ulong num1;
+            CompanionFrame.FrameType frameType = CompanionFrame.ReadType(frame);
+            byte[] body = CompanionFrame.ReadPayload(frame);
 
             // The counter advances before ChaChaPoly.Open runs, so a frame that fails to decrypt
             // still uses up its counter value.
-            num1 = this.receiveCounter;
-            this.receiveCounter = num1 + 1ul;
-            byte[] numArray1 = this.MakeNonce(num1);
-            byte[] numArray2 = this.MakeHeader(num, (int)numArray.Length);
-            return ChaChaPoly.Open(this.decryptKey, numArray2, numArray, numArray1);
+            ulong counter = this.receiveCounter++;
+            byte[] nonce = this.MakeNonce(counter);
+            byte[] header = this.MakeHeader(frameType, body.Length);
+            return ChaChaPoly.Open(this.decryptKey, header, body, nonce);
         }
 
         /// <summary>
@@ -403,17 +389,15 @@ namespace telbetia
         /// </summary>
         private byte[] MakeNonce(ulong counter)
         {
-            byte[] numArray = new byte[12];
+            byte[] nonce = new byte[12];
             int index = 0;
             ulong value = counter;
             while (value > 0ul && index < 12)
             {
-                int num = index;
-                index = num + 1;
-                numArray[num] = (byte)value;
+                nonce[index++] = (byte)value;
                 value >>= 8;
             }
-            return numArray;
+            return nonce;
         }
 
         /// <summary>
@@ -423,16 +407,16 @@ namespace telbetia
         /// </summary>
         private byte[] MakeHeader(CompanionFrame.FrameType frameType, int length)
         {
-            byte[] numArray = new byte[] { 0, 0, 0, 0 };
-            int num = 3;
-            for (; length > 0 && num > 0; length >>= 8)
+            byte[] header = new byte[] { 0, 0, 0, 0 };
+            int index = 3;
+            for (; length > 0 && index > 0; length >>= 8)
             {
-                numArray[num] = (byte)length;
-                num--;
+                header[index] = (byte)length;
+                index--;
             }
             // Written after the loop, because the loop never touches index 0.
-            numArray[0] = (byte)frameType;
-            return numArray;
+            header[0] = (byte)frameType;
+            return header;
         }
 
         /// <summary>
@@ -441,23 +425,23 @@ namespace telbetia
         /// </summary>
         private int RegisterRequest(RequestType requestType)
         {
-            int num;
+            int requestId;
             try
             {
                 this.requestLock.Enter();
                 // Cycles ids through 1 to int.MaxValue without overflow: at int.MaxValue, the
                 // remainder is 0 and the next id is 1.
-                this.lastRequestId = this.lastRequestId % 2147483647 + 1;
+                this.lastRequestId = this.lastRequestId % int.MaxValue + 1;
                 // Dictionary.Add throws if the id is still pending after a full wrap, and that
                 // exception reaches the sending caller.
                 this.pendingRequests.Add(this.lastRequestId, requestType);
-                num = this.lastRequestId;
+                requestId = this.lastRequestId;
             }
             finally
             {
                 this.requestLock.Leave();
             }
-            return num;
+            return requestId;
         }
 
         /// <summary>
@@ -493,17 +477,17 @@ namespace telbetia
         /// </summary>
         private bool CancelRequest(int requestId)
         {
-            bool flag;
+            bool removed;
             try
             {
                 this.requestLock.Enter();
-                flag = this.pendingRequests.Remove(requestId);
+                removed = this.pendingRequests.Remove(requestId);
             }
             finally
             {
                 this.requestLock.Leave();
             }
-            return flag;
+            return removed;
         }
 
         public bool GetConnected()
@@ -630,20 +614,16 @@ namespace telbetia
             // Random.Next is never negative, so only the low 31 bits are set, and the high 32 bits
             // stay free for the peer's _sid.
             this.sessionId = (ulong)random.Next();
-            int mm = this.RegisterRequest(RequestType.SessionStart);
-            Dictionary<string, object> strs = new Dictionary<string, object>();
-            strs.Add("_i", "_sessionStart");
-            strs.Add("_x", mm);
-            strs.Add("_t", 2);
-            Dictionary<string, object> strs1 = strs;
-            string str = "_c";
-            Dictionary<string, object> strs2 = new Dictionary<string, object>();
-            strs2.Add("_srvT", "com.apple.tvremoteservices");
-            strs2.Add("_sid", this.sessionId);
-            strs1.Add(str, strs2);
-            Dictionary<string, object> strs3 = strs;
-            byte[] numArray = Opack.Encode(strs3);
-            this.SendFrame(CompanionFrame.FrameType.E_OPACK, numArray);
+            int requestId = this.RegisterRequest(RequestType.SessionStart);
+            Dictionary<string, object> message = new Dictionary<string, object>();
+            message.Add("_i", "_sessionStart");
+            message.Add("_x", requestId);
+            message.Add("_t", 2);
+            Dictionary<string, object> content = new Dictionary<string, object>();
+            content.Add("_srvT", "com.apple.tvremoteservices");
+            content.Add("_sid", this.sessionId);
+            message.Add("_c", content);
+            this.SendFrame(CompanionFrame.FrameType.E_OPACK, Opack.Encode(message));
         }
 
         /// <summary>
@@ -653,19 +633,15 @@ namespace telbetia
         public void SendSessionStop()
         {
             this.ChangeConnected(false);
-            int mm = this.RegisterRequest(RequestType.SessionStop);
-            Dictionary<string, object> strs = new Dictionary<string, object>();
-            strs.Add("_i", "_sessionStop");
-            strs.Add("_x", mm);
-            strs.Add("_t", 2);
-            Dictionary<string, object> strs1 = strs;
-            string str = "_c";
-            Dictionary<string, object> strs2 = new Dictionary<string, object>();
-            strs2.Add("_sid", this.sessionId);
-            strs1.Add(str, strs2);
-            Dictionary<string, object> strs3 = strs;
-            byte[] numArray = Opack.Encode(strs3);
-            this.SendFrame(CompanionFrame.FrameType.E_OPACK, numArray);
+            int requestId = this.RegisterRequest(RequestType.SessionStop);
+            Dictionary<string, object> message = new Dictionary<string, object>();
+            message.Add("_i", "_sessionStop");
+            message.Add("_x", requestId);
+            message.Add("_t", 2);
+            Dictionary<string, object> content = new Dictionary<string, object>();
+            content.Add("_sid", this.sessionId);
+            message.Add("_c", content);
+            this.SendFrame(CompanionFrame.FrameType.E_OPACK, Opack.Encode(message));
         }
 
         public int GetAppCount()
@@ -689,34 +665,34 @@ namespace telbetia
         /// </summary>
         public List<string> GetAppNames()
         {
-            List<string> strs;
+            List<string> names;
 
             try
             {
                 this.requestLock.Enter();
-                strs = new List<string>(this.appNames);
+                names = new List<string>(this.appNames);
             }
             finally
             {
                 this.requestLock.Leave();
             }
-            return strs;
+            return names;
         }
 
         public Dictionary<string, string> GetApps()
         {
-            Dictionary<string, string> strs;
+            Dictionary<string, string> apps;
 
             try
             {
                 this.requestLock.Enter();
-                strs = new Dictionary<string, string>(this.apps);
+                apps = new Dictionary<string, string>(this.apps);
             }
             finally
             {
                 this.requestLock.Leave();
             }
-            return strs;
+            return apps;
         }
 
         /// <summary>
@@ -725,20 +701,16 @@ namespace telbetia
         /// </summary>
         public void SendTvrcSessionStart()
         {
-            int mm = this.RegisterRequest(RequestType.TvrcSessionStart);
-            this.tvrcRequestId = mm;
-            Dictionary<string, object> strs = new Dictionary<string, object>();
-            strs.Add("_i", "TVRCSessionStart");
-            strs.Add("_x", mm);
-            strs.Add("_t", 2);
-            Dictionary<string, object> strs1 = strs;
-            string str = "_c";
-            Dictionary<string, object> strs2 = new Dictionary<string, object>();
-            strs2.Add("ProtocolVersionKey", "1.2");
-            strs1.Add(str, strs2);
-            Dictionary<string, object> strs3 = strs;
-            byte[] numArray = Opack.Encode(strs3);
-            this.SendFrame(CompanionFrame.FrameType.E_OPACK, numArray);
+            int requestId = this.RegisterRequest(RequestType.TvrcSessionStart);
+            this.tvrcRequestId = requestId;
+            Dictionary<string, object> message = new Dictionary<string, object>();
+            message.Add("_i", "TVRCSessionStart");
+            message.Add("_x", requestId);
+            message.Add("_t", 2);
+            Dictionary<string, object> content = new Dictionary<string, object>();
+            content.Add("ProtocolVersionKey", "1.2");
+            message.Add("_c", content);
+            this.SendFrame(CompanionFrame.FrameType.E_OPACK, Opack.Encode(message));
             this.StartTvrcTimer();
         }
 
@@ -801,15 +773,13 @@ namespace telbetia
         /// </summary>
         private void SendFetchApps(RequestType requestType)
         {
-            int mm = this.RegisterRequest(requestType);
-            Dictionary<string, object> strs = new Dictionary<string, object>();
-            strs.Add("_i", "FetchLaunchableApplicationsEvent");
-            strs.Add("_x", mm);
-            strs.Add("_t", 2);
-            strs.Add("_c", new Dictionary<string, object>());
-            Dictionary<string, object> strs1 = strs;
-            byte[] numArray = Opack.Encode(strs1);
-            this.SendFrame(CompanionFrame.FrameType.E_OPACK, numArray);
+            int requestId = this.RegisterRequest(requestType);
+            Dictionary<string, object> message = new Dictionary<string, object>();
+            message.Add("_i", "FetchLaunchableApplicationsEvent");
+            message.Add("_x", requestId);
+            message.Add("_t", 2);
+            message.Add("_c", new Dictionary<string, object>());
+            this.SendFrame(CompanionFrame.FrameType.E_OPACK, Opack.Encode(message));
         }
 
         public void RequestAppList()
@@ -830,30 +800,29 @@ namespace telbetia
         /// </summary>
         private void ProcessAppList(Dictionary<string, object> content)
         {
-            List<string> strs = new List<string>(content.Count);
+            List<string> names = new List<string>(content.Count);
             try
             {
                 this.requestLock.Enter();
                 this.apps.Clear();
                 this.appNames.Clear();
-                foreach (KeyValuePair<string, object> keyValuePair in content)
+                foreach (KeyValuePair<string, object> entry in content)
                 {
                     // The keys of content are already unique, and both collections were cleared
                     // just above, so apps.Add cannot hit a duplicate key here.
-                    string value = (string)keyValuePair.Value;
-                    this.apps.Add(keyValuePair.Key, value);
+                    string value = (string)entry.Value;
+                    this.apps.Add(entry.Key, value);
                     this.appNames.Add(value);
-                    strs.Add(value);
+                    names.Add(value);
                 }
             }
             finally
             {
                 this.requestLock.Leave();
             }
-            foreach (string str in strs)
+            foreach (string name in names)
             {
-                object[] objArray = new object[] { str };
-                this.Log("App: '{0}'", objArray);
+                this.Log("App: '{0}'", new object[] { name });
             }
             this.RaiseAppsChanged();
         }
@@ -883,9 +852,8 @@ namespace telbetia
                         this.SendTextChange(this.pendingText);
                     }
                 }
-                catch (Exception exception1)
+                catch (Exception exception)
                 {
-                    Exception exception = exception1;
                     ErrorLog.Error("ProcessTiStart: Exception = {0}", new object[] { exception });
                 }
             }
@@ -906,7 +874,7 @@ namespace telbetia
         /// </summary>
         private void ProcessTextInputChanged(Dictionary<string, object> content)
         {
-            byte[] numArray;
+            byte[] session;
             object obj;
             this.hasTextInput = true;
             if (content != null && content.TryGetValue("_tiD", out obj) && obj is byte[])
@@ -915,15 +883,14 @@ namespace telbetia
                 {
                     PlistDictionary textInput = BinaryPlist.Parse((byte[])obj);
                     this.textInputId = TextInputField.GetText(textInput);
-                    numArray = TextInputField.GetSession(textInput);
-                    if (numArray != null)
+                    session = TextInputField.GetSession(textInput);
+                    if (session != null)
                     {
-                        this.textInputData = numArray;
+                        this.textInputData = session;
                     }
                 }
-                catch (Exception exception1)
+                catch (Exception exception)
                 {
-                    Exception exception = exception1;
                     ErrorLog.Error("ProcessTiChanged: Exception = {0}", new object[] { exception });
                 }
             }
@@ -952,9 +919,8 @@ namespace telbetia
                     PlistDictionary info = BinaryPlist.Parse((byte[])obj);
                     this.nowPlaying = NowPlayingInfo.Apply(this.nowPlaying, NowPlayingUpdate.Read(info));
                 }
-                catch (Exception exception1)
+                catch (Exception exception)
                 {
-                    Exception exception = exception1;
                     ErrorLog.Error("ProcessNowPlayingInfo: Exception = {0}", new object[] { exception });
                     return;
                 }
@@ -979,16 +945,15 @@ namespace telbetia
                 {
                     state = int.Parse(obj.ToString());
                 }
-                catch (Exception exception1)
+                catch (Exception exception)
                 {
-                    Exception exception = exception1;
                     ErrorLog.Error("ProcessSystemStatus: Error parsing int = {0}", new object[] { exception });
                 }
-                Zenvatix.Protocol.CompanionLink.PowerStatus powerStatu = (Zenvatix.Protocol.CompanionLink.PowerStatus)(System.Enum.IsDefined(typeof(Zenvatix.Protocol.CompanionLink.PowerStatus), (object)state) ? state : 0);
+                PowerStatus status = (PowerStatus)(Enum.IsDefined(typeof(PowerStatus), state) ? state : 0);
                 // Repeated reports of the same state raise no event.
-                if (powerStatu != this.powerStatus)
+                if (status != this.powerStatus)
                 {
-                    this.powerStatus = powerStatu;
+                    this.powerStatus = status;
                     this.RaisePowerChanged();
                 }
             }
@@ -1002,26 +967,26 @@ namespace telbetia
         /// </summary>
         private string FindAppBundleId(string appName)
         {
-            string str = appName.ToLower();
+            string name = appName.ToLower();
             try
             {
                 this.requestLock.Enter();
-                foreach (KeyValuePair<string, string> keyValuePair in this.apps)
+                foreach (KeyValuePair<string, string> app in this.apps)
                 {
-                    if (keyValuePair.Value.ToLower() == str)
+                    if (app.Value.ToLower() == name)
                     {
-                        return keyValuePair.Key;
+                        return app.Key;
                     }
                 }
                 // Reached only when no name matched exactly, so an exact match always wins over a
                 // prefix match.
-                foreach (KeyValuePair<string, string> keyValuePair1 in this.apps)
+                foreach (KeyValuePair<string, string> app in this.apps)
                 {
-                    if (!keyValuePair1.Value.ToLower().StartsWith(str))
+                    if (!app.Value.ToLower().StartsWith(name))
                     {
                         continue;
                     }
-                    return keyValuePair1.Key;
+                    return app.Key;
                 }
                 return string.Empty;
             }
@@ -1037,30 +1002,26 @@ namespace telbetia
         /// </summary>
         public bool TryLaunchApp(string appName)
         {
-            string str = this.FindAppBundleId(appName);
-            if (string.IsNullOrEmpty(str))
+            string bundleId = this.FindAppBundleId(appName);
+            if (string.IsNullOrEmpty(bundleId))
             {
                 return false;
             }
-            this.SendLaunchApp(str);
+            this.SendLaunchApp(bundleId);
             return true;
         }
 
         public void SendLaunchApp(string bundleId)
         {
-            int mm = this.RegisterRequest(RequestType.LaunchApp);
-            Dictionary<string, object> strs = new Dictionary<string, object>();
-            strs.Add("_i", "_launchApp");
-            strs.Add("_x", mm);
-            strs.Add("_t", 2);
-            Dictionary<string, object> strs1 = strs;
-            string str = "_c";
-            Dictionary<string, object> strs2 = new Dictionary<string, object>();
-            strs2.Add("_bundleID", bundleId);
-            strs1.Add(str, strs2);
-            Dictionary<string, object> strs3 = strs;
-            byte[] numArray = Opack.Encode(strs3);
-            this.SendFrame(CompanionFrame.FrameType.E_OPACK, numArray);
+            int requestId = this.RegisterRequest(RequestType.LaunchApp);
+            Dictionary<string, object> message = new Dictionary<string, object>();
+            message.Add("_i", "_launchApp");
+            message.Add("_x", requestId);
+            message.Add("_t", 2);
+            Dictionary<string, object> content = new Dictionary<string, object>();
+            content.Add("_bundleID", bundleId);
+            message.Add("_c", content);
+            this.SendFrame(CompanionFrame.FrameType.E_OPACK, Opack.Encode(message));
         }
 
         /// <summary>
@@ -1075,65 +1036,53 @@ namespace telbetia
 
         public void SendHidButton(int button, bool pressed)
         {
-            int mm = this.RegisterRequest(RequestType.HidCommand);
-            Dictionary<string, object> strs = new Dictionary<string, object>();
-            strs.Add("_i", "_hidC");
-            strs.Add("_x", mm);
-            strs.Add("_t", 2);
-            Dictionary<string, object> strs1 = strs;
-            string str = "_c";
-            Dictionary<string, object> strs2 = new Dictionary<string, object>();
+            int requestId = this.RegisterRequest(RequestType.HidCommand);
+            Dictionary<string, object> message = new Dictionary<string, object>();
+            message.Add("_i", "_hidC");
+            message.Add("_x", requestId);
+            message.Add("_t", 2);
+            Dictionary<string, object> content = new Dictionary<string, object>();
             // State 1 marks the button going down and 2 marks it coming up.
-            strs2.Add("_hBtS", (pressed ? 1 : 2));
-            strs2.Add("_hidC", button);
-            strs1.Add(str, strs2);
-            Dictionary<string, object> strs3 = strs;
-            byte[] numArray = Opack.Encode(strs3);
-            this.SendFrame(CompanionFrame.FrameType.E_OPACK, numArray);
+            content.Add("_hBtS", (pressed ? 1 : 2));
+            content.Add("_hidC", button);
+            message.Add("_c", content);
+            this.SendFrame(CompanionFrame.FrameType.E_OPACK, Opack.Encode(message));
         }
 
         public void SendSystemInfoRequest()
         {
-            int mm = this.RegisterRequest(RequestType.SystemInfo);
-            Dictionary<string, object> strs = new Dictionary<string, object>();
-            strs.Add("_i", "_systemInfo");
-            strs.Add("_x", mm);
-            strs.Add("_t", 2);
-            Dictionary<string, object> strs1 = strs;
-            string str = "_c";
-            Dictionary<string, object> strs2 = new Dictionary<string, object>();
-            strs2.Add("_i", "Zenvatix");
-            strs2.Add("_pubID", "Zenvatix");
-            strs1.Add(str, strs2);
-            Dictionary<string, object> strs3 = strs;
-            byte[] numArray = Opack.Encode(strs3);
-            this.SendFrame(CompanionFrame.FrameType.E_OPACK, numArray);
+            int requestId = this.RegisterRequest(RequestType.SystemInfo);
+            Dictionary<string, object> message = new Dictionary<string, object>();
+            message.Add("_i", "_systemInfo");
+            message.Add("_x", requestId);
+            message.Add("_t", 2);
+            Dictionary<string, object> content = new Dictionary<string, object>();
+            content.Add("_i", "Zenvatix");
+            content.Add("_pubID", "Zenvatix");
+            message.Add("_c", content);
+            this.SendFrame(CompanionFrame.FrameType.E_OPACK, Opack.Encode(message));
         }
 
         private void SendFetchAttentionState()
         {
-            int mm = this.RegisterRequest(RequestType.AttentionState);
-            Dictionary<string, object> strs = new Dictionary<string, object>();
-            strs.Add("_i", "FetchAttentionState");
-            strs.Add("_x", mm);
-            strs.Add("_t", 2);
-            strs.Add("_c", new Dictionary<string, object>());
-            Dictionary<string, object> strs1 = strs;
-            byte[] numArray = Opack.Encode(strs1);
-            this.SendFrame(CompanionFrame.FrameType.E_OPACK, numArray);
+            int requestId = this.RegisterRequest(RequestType.AttentionState);
+            Dictionary<string, object> message = new Dictionary<string, object>();
+            message.Add("_i", "FetchAttentionState");
+            message.Add("_x", requestId);
+            message.Add("_t", 2);
+            message.Add("_c", new Dictionary<string, object>());
+            this.SendFrame(CompanionFrame.FrameType.E_OPACK, Opack.Encode(message));
         }
 
         private void SendTextInputStart()
         {
-            int mm = this.RegisterRequest(RequestType.TextInputStart);
-            Dictionary<string, object> strs = new Dictionary<string, object>();
-            strs.Add("_i", "_tiStart");
-            strs.Add("_x", mm);
-            strs.Add("_t", 2);
-            strs.Add("_c", new Dictionary<string, object>());
-            Dictionary<string, object> strs1 = strs;
-            byte[] numArray = Opack.Encode(strs1);
-            this.SendFrame(CompanionFrame.FrameType.E_OPACK, numArray);
+            int requestId = this.RegisterRequest(RequestType.TextInputStart);
+            Dictionary<string, object> message = new Dictionary<string, object>();
+            message.Add("_i", "_tiStart");
+            message.Add("_x", requestId);
+            message.Add("_t", 2);
+            message.Add("_c", new Dictionary<string, object>());
+            this.SendFrame(CompanionFrame.FrameType.E_OPACK, Opack.Encode(message));
         }
 
         /// <summary>
@@ -1173,20 +1122,16 @@ namespace telbetia
         {
             if (text != null)
             {
-                int mm = this.RegisterRequest(RequestType.TextInputChange);
-                Dictionary<string, object> strs = new Dictionary<string, object>();
-                strs.Add("_i", "_tiC");
-                strs.Add("_x", mm);
-                strs.Add("_t", 1);
-                Dictionary<string, object> strs1 = strs;
-                string str = "_c";
-                Dictionary<string, object> strs2 = new Dictionary<string, object>();
-                strs2.Add("_tiV", 1);
-                strs2.Add("_tiD", BinaryPlist.Write(TextInputField.Create(this.textInputData, text)));
-                strs1.Add(str, strs2);
-                Dictionary<string, object> strs3 = strs;
-                byte[] numArray = Opack.Encode(strs3);
-                this.SendFrame(CompanionFrame.FrameType.E_OPACK, numArray);
+                int requestId = this.RegisterRequest(RequestType.TextInputChange);
+                Dictionary<string, object> message = new Dictionary<string, object>();
+                message.Add("_i", "_tiC");
+                message.Add("_x", requestId);
+                message.Add("_t", 1);
+                Dictionary<string, object> content = new Dictionary<string, object>();
+                content.Add("_tiV", 1);
+                content.Add("_tiD", BinaryPlist.Write(TextInputField.Create(this.textInputData, text)));
+                message.Add("_c", content);
+                this.SendFrame(CompanionFrame.FrameType.E_OPACK, Opack.Encode(message));
             }
         }
 
@@ -1196,22 +1141,15 @@ namespace telbetia
         /// </summary>
         private void SendInterest()
         {
-            int mm = this.RegisterRequest(RequestType.Interest);
-            Dictionary<string, object> strs = new Dictionary<string, object>();
-            strs.Add("_i", "_interest");
-            strs.Add("_x", mm);
-            strs.Add("_t", 1);
-            Dictionary<string, object> strs1 = strs;
-            string str = "_c";
-            Dictionary<string, object> strs2 = new Dictionary<string, object>();
-            Dictionary<string, object> strs3 = strs2;
-            string str1 = "_regEvents";
-            string[] strArrays = new string[] { "SystemStatus", "_iMC" };
-            strs3.Add(str1, strArrays);
-            strs1.Add(str, strs2);
-            Dictionary<string, object> strs4 = strs;
-            byte[] numArray = Opack.Encode(strs4);
-            this.SendFrame(CompanionFrame.FrameType.E_OPACK, numArray);
+            int requestId = this.RegisterRequest(RequestType.Interest);
+            Dictionary<string, object> message = new Dictionary<string, object>();
+            message.Add("_i", "_interest");
+            message.Add("_x", requestId);
+            message.Add("_t", 1);
+            Dictionary<string, object> content = new Dictionary<string, object>();
+            content.Add("_regEvents", new string[] { "SystemStatus", "_iMC" });
+            message.Add("_c", content);
+            this.SendFrame(CompanionFrame.FrameType.E_OPACK, Opack.Encode(message));
         }
 
         /// <summary>
@@ -1231,48 +1169,47 @@ namespace telbetia
         /// </summary>
         public void ProcessFrame(byte[] frame)
         {
-            Dictionary<string, object> strs;
+            Dictionary<string, object> message;
 
             // Runs outside the try block, so a decrypt failure reaches the caller instead of being
             // logged here.
-            byte[] numArray = this.Decrypt(frame);
+            byte[] payload = this.Decrypt(frame);
             try
             {
-                // A payload that does not decode to a dictionary leaves strs null, and the next
+                // A payload that does not decode to a dictionary leaves message null, and the next
                 // line then throws into the catch below.
-                strs = Opack.Decode(numArray) as Dictionary<string, object>;
+                message = Opack.Decode(payload) as Dictionary<string, object>;
 
-                int? xD = null;
+                int? requestId = null;
                 object obj;
                 // An _x that is present but not a boxed int is handled as an event instead of a
                 // reply.
-                if (strs.TryGetValue("_x", out obj) && obj != null)
+                if (message.TryGetValue("_x", out obj) && obj != null)
                 {
-                    xD = strs["_x"] as int?;
-                    if (!xD.HasValue)
+                    requestId = message["_x"] as int?;
+                    if (!requestId.HasValue)
                     {
-                        this.ProcessEvent(strs);
+                        this.ProcessEvent(message);
                         return;
                     }
                 }
-                if (xD.HasValue)
+                if (requestId.HasValue)
                 {
-                    RequestType requestType = this.TakeRequest(xD.Value);
+                    RequestType requestType = this.TakeRequest(requestId.Value);
                     switch (requestType)
                     {
                         case RequestType.SessionStart:
                             {
                                 try
                                 {
-                                    ulong num = Convert.ToUInt64((strs["_c"] as Dictionary<string, object>)["_sid"]);
+                                    ulong peerSessionId = Convert.ToUInt64((message["_c"] as Dictionary<string, object>)["_sid"]);
                                     // Puts the peer's _sid above the local 31-bit value: local
                                     // 0x1234 and peer 5 give 0x0000000500001234.
-                                    this.sessionId = num << 32 | this.sessionId;
+                                    this.sessionId = peerSessionId << 32 | this.sessionId;
                                 }
-                                catch (Exception exception1)
+                                catch (Exception exception)
                                 {
-                                    Exception exception = exception1;
-                                    CompanionSession.LogProtocolError("Session", exception.Message, numArray);
+                                    CompanionSession.LogProtocolError("Session", exception.Message, payload);
                                 }
                                 // Reached even when _sid could not be read, so the session is
                                 // still marked connected and startup continues.
@@ -1307,7 +1244,7 @@ namespace telbetia
                                 this.Log("Session: App List Received", new object[0]);
                                 // Only the startup app list continues with interest registration
                                 // and a text-input start; a refresh only reloads the catalogue.
-                                this.ProcessAppList(strs["_c"] as Dictionary<string, object>);
+                                this.ProcessAppList(message["_c"] as Dictionary<string, object>);
                                 this.SendInterest();
                                 this.SendTextInputStart();
                                 break;
@@ -1315,18 +1252,18 @@ namespace telbetia
                         case RequestType.TextInputStart:
                             {
                                 this.Log("Session: Text Input Received", new object[0]);
-                                this.ProcessTextInputStarted(strs["_c"] as Dictionary<string, object>);
+                                this.ProcessTextInputStarted(message["_c"] as Dictionary<string, object>);
                                 break;
                             }
                         case RequestType.AttentionState:
                             {
                                 this.Log("Session: Received PowerStatus", new object[0]);
-                                this.ProcessSystemStatus(strs["_c"] as Dictionary<string, object>);
+                                this.ProcessSystemStatus(message["_c"] as Dictionary<string, object>);
                                 break;
                             }
                         case RequestType.AppListRefresh:
                             {
-                                this.ProcessAppList(strs["_c"] as Dictionary<string, object>);
+                                this.ProcessAppList(message["_c"] as Dictionary<string, object>);
                                 break;
                             }
                         // Covers ids whose replies need no handling here (HID, launch, text
@@ -1334,7 +1271,7 @@ namespace telbetia
                         // pending, so any event data they carry still gets a chance to be handled.
                         default:
                             {
-                                this.ProcessEvent(strs);
+                                this.ProcessEvent(message);
                                 break;
                             }
                     }
@@ -1342,13 +1279,12 @@ namespace telbetia
                 else
                 {
                     // A frame without an _x is an unsolicited event.
-                    this.ProcessEvent(strs);
+                    this.ProcessEvent(message);
                 }
             }
-            catch (Exception exception3)
+            catch (Exception exception)
             {
-                Exception exception2 = exception3;
-                CompanionSession.LogProtocolError("OPACK", exception2.Message, numArray);
+                CompanionSession.LogProtocolError("OPACK", exception.Message, payload);
             }
         }
 
@@ -1360,14 +1296,13 @@ namespace telbetia
         /// </summary>
         private void ProcessEvent(Dictionary<string, object> message)
         {
-            object str;
-            if (message.TryGetValue("_i", out str))
+            object value;
+            if (message.TryGetValue("_i", out value))
             {
-                string str1 = str as string;
-                string str2 = str1;
-                if (str1 != null)
+                string name = value as string;
+                if (name != null)
                 {
-                    switch (str2)
+                    switch (name)
                     {
                         case "TVSystemStatus":
                             {
@@ -1450,7 +1385,7 @@ namespace telbetia
         /// dropping the connection. It then clears the request table and disposes both locks, so
         /// any later send, request or timer call throws NullReferenceException.
         /// </summary>
-        protected void DisposeCore(bool disposing)
+        private void DisposeCore(bool disposing)
         {
             if (!this.disposed)
             {
@@ -1561,7 +1496,7 @@ namespace telbetia
         public override bool Equals(Node other)
         {
             ValueBox<T> box = other as ValueBox<T>;
-            if (box == null || !box.GetValue().Equals((object)this.GetValue()))
+            if (box == null || !box.GetValue().Equals(this.GetValue()))
             {
                 return false;
             }
@@ -1624,7 +1559,7 @@ namespace telbetia
             {
                 return "null";
             }
-            return string.Concat("<", (int)value.Length, " bytes>");
+            return string.Concat("<", value.Length, " bytes>");
         }
 
         /// <summary>
@@ -1660,13 +1595,13 @@ namespace telbetia
         /// </summary>
         public static byte[] Sign(byte[] message, byte[] privateKey)
         {
-            byte[] numArray = new byte[KeyHelper.SignatureSize];
-            if ((int)privateKey.Length != KeyHelper.PrivateKeySize)
+            byte[] signature = new byte[KeyHelper.SignatureSize];
+            if (privateKey.Length != KeyHelper.PrivateKeySize)
             {
                 throw new ArgumentException("Private key is not of correct length");
             }
-            Ed25519Operations.Sign(numArray, 0, message, 0, (int)message.Length, privateKey, 0);
-            return numArray;
+            Ed25519Operations.Sign(signature, 0, message, 0, message.Length, privateKey, 0);
+            return signature;
         }
 
         /// <summary>
@@ -1676,10 +1611,10 @@ namespace telbetia
         /// </summary>
         public static byte[] DerivePublicKey(byte[] seed)
         {
-            byte[] numArray = new byte[KeyHelper.PublicKeySize];
-            byte[] numArray1 = new byte[KeyHelper.PrivateKeySize];
-            Ed25519Operations.CreateKeyPair(numArray, 0, numArray1, 0, seed, 0);
-            return numArray;
+            byte[] publicKey = new byte[KeyHelper.PublicKeySize];
+            byte[] privateKey = new byte[KeyHelper.PrivateKeySize];
+            Ed25519Operations.CreateKeyPair(publicKey, 0, privateKey, 0, seed, 0);
+            return publicKey;
         }
     }
 }
