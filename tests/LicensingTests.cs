@@ -59,7 +59,7 @@ namespace Zenvatix.Tests
                 byte[] buffer = new byte[4096];
                 do
                 {
-                    byte[] message = state.VerificationStep0Startup();
+                    byte[] message = state.NextVerificationFrame();
                     tcp.GetStream().Write(message, 0, message.Length);
                     while (received.Count == 0)
                     {
@@ -86,7 +86,7 @@ namespace Zenvatix.Tests
             int sessions = Bench.Device.Sessions;
             var verified = Verify(Bench.Credentials);
             Assert.Equal(PairingState.VerifyState.Success, verified.State);
-            Assert.Equal(32, verified.PairedLtpk.Length);
+            Assert.Equal(32, verified.SharedSecret.Length);
             Bench.Until(() => Bench.Device.Sessions > sessions, "the device's side of the session");
 
             var otherDevice = Copy();

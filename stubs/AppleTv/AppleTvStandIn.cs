@@ -253,7 +253,7 @@ namespace AppleTv
             {
                 this.clientPublic = m1[Tlv8.PublicKey];
                 byte[] ownPrivate = PairingState.NewKeyPair(out this.ownPublic);
-                this.sharedSecret = PairingState.SharedSecret(ownPrivate, this.clientPublic);
+                this.sharedSecret = PairingState.CalculateSharedSecret(ownPrivate, this.clientPublic);
                 this.verifyKey = PairingState.SessionKey(this.sharedSecret);
                 byte[] id = Encoding.UTF8.GetBytes(this.device.identifier);
                 byte[] signature = KeyHelper.Sign(PairingState.Concat(this.ownPublic, id, this.clientPublic), this.device.privateKey);

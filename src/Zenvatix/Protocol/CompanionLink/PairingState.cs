@@ -45,12 +45,12 @@ namespace Zenvatix.Protocol.CompanionLink
         /// <summary>
         /// The X25519 secret shared with the device, which the session derives its keys from.
         /// </summary>
-        public byte[] PairedLtpk { get; private set; }
+        public byte[] SharedSecret { get; private set; }
 
         /// <summary>
         /// The next whole frame to send: M1 first, M3 once a good M2 has arrived.
         /// </summary>
-        public byte[] VerificationStep0Startup()
+        public byte[] NextVerificationFrame()
         {
             if (this.State != VerifyState.M3)
             {
@@ -84,8 +84,8 @@ namespace Zenvatix.Protocol.CompanionLink
                 else if (this.State == VerifyState.M2)
                 {
                     this.devicePublic = message[Tlv8.PublicKey];
-                    this.PairedLtpk = SharedSecret(this.ephemeralPrivate, this.devicePublic);
-                    this.sessionKey = SessionKey(this.PairedLtpk);
+                    this.SharedSecret = CalculateSharedSecret(this.ephemeralPrivate, this.devicePublic);
+                    this.sessionKey = SessionKey(this.SharedSecret);
                     var sealedPart = Tlv8.Decode(ChaChaPoly.Open(this.sessionKey, new byte[0], message[Tlv8.EncryptedData], Nonce("PV-Msg02")));
                     byte[] identifier = sealedPart[Tlv8.Identifier];
                     if (Encoding.UTF8.GetString(identifier) != this.credentials.DeviceIdentifier)
@@ -121,7 +121,7 @@ namespace Zenvatix.Protocol.CompanionLink
             return privateKey;
         }
 
-        internal static byte[] SharedSecret(byte[] privateKey, byte[] peerPublicKey)
+        internal static byte[] CalculateSharedSecret(byte[] privateKey, byte[] peerPublicKey)
         {
             byte[] secret = new byte[X25519.PointSize];
             X25519.CalculateAgreement(privateKey, 0, peerPublicKey, 0, secret, 0);

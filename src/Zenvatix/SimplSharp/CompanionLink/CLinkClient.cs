@@ -825,11 +825,11 @@ namespace Zenvatix.SimplSharp.CompanionLink
 
                         var state = this.mPairingState.State;
                         // At M3 the next verification message is sent; at Success the session is
-                        // built using the paired long-term key.
+                        // built on the secret shared during verification.
                         if (state == PairingState.VerifyState.M3)
                         {
                             this.LogDebug("Initiating verification...");
-                            var data = this.mPairingState.VerificationStep0Startup();
+                            var data = this.mPairingState.NextVerificationFrame();
                             this.mClient.SendData(data, data.Length);
                         }
                         else if (state == PairingState.VerifyState.Success)
@@ -842,7 +842,7 @@ namespace Zenvatix.SimplSharp.CompanionLink
                             // TCPClient, so DisconnectClient's disposal order matters.
                             this.mSession = new CompanionSession(
                                 new TcpCommunicator(this.mClient),
-                                this.mPairingState.PairedLtpk);
+                                this.mPairingState.SharedSecret);
 
                             // All callbacks are attached before SendSessionStart, so no update
                             // that follows the start is missed.
@@ -907,7 +907,7 @@ namespace Zenvatix.SimplSharp.CompanionLink
                 this.mAppleTvName,
                 this.mLicenceManifest);
 
-            var data = this.mPairingState.VerificationStep0Startup();
+            var data = this.mPairingState.NextVerificationFrame();
             this.mClient.SendData(data, data.Length);
         }
 
