@@ -236,10 +236,9 @@ namespace Zenvatix.SimplSharp.CompanionLink
         /// </summary>
         private void UpdateUshort(SPlusUshortDelegate callback, ushort value)
         {
-            SPlusUshortDelegate handler = callback;
-            if (handler != null)
+            if (callback != null)
             {
-                handler(value);
+                callback(value);
             }
         }
 
@@ -249,10 +248,9 @@ namespace Zenvatix.SimplSharp.CompanionLink
         /// </summary>
         private void UpdateString(SPlusStringDelegate callback, string value)
         {
-            SPlusStringDelegate handler = callback;
-            if (handler != null)
+            if (callback != null)
             {
-                handler((SimplSharpString)value);
+                callback(value);
             }
         }
         #endregion
