@@ -40,11 +40,11 @@ namespace Zenvatix.SimplSharp.CompanionLink
         #endregion
 
         private bool _atvSocketConnected;
-        private TCPClient _csiClient;
-        private PairVerify _cmdInterpreter;
+        private TCPClient _tcpClient;
+        private PairVerify _pairVerify;
         private CmdMessageInterpreter _cmdMessageInterpreter;
         private bool _stayConnected;
-        private CPacketStream _sxmPacketStream;
+        private CPacketStream _packetStream;
         private LicenceManifest _licenceManifest;
         private bool _licenced;
 
@@ -273,7 +273,7 @@ namespace Zenvatix.SimplSharp.CompanionLink
         {
             // Both conditions are needed: the flag can be left stale after CloseConnectionToAtv
             // clears the client.
-            get { return _csiClient != null && _atvSocketConnected; }
+            get { return _tcpClient != null && _atvSocketConnected; }
         }
 
         private void SetAppleTvVerified(bool value)
@@ -546,9 +546,9 @@ namespace Zenvatix.SimplSharp.CompanionLink
                 var endPoint = new IPEndPoint(_atvIp, _atvPort);
                 
                 // 2000 is the receive buffer size in bytes for the TCP client.
-                _csiClient = new TCPClient(endPoint, 2000);
-                _csiClient.SocketStatusChange += ClientSocketStatusChange;
-                var res = _csiClient.ConnectToServer();
+                _tcpClient = new TCPClient(endPoint, 2000);
+                _tcpClient.SocketStatusChange += ClientSocketStatusChange;
+                var res = _tcpClient.ConnectToServer();
                 // A failed connect is only logged. The KeepAlive loop tries again on its next
                 // pass.
                 if (res != SocketErrorCodes.SOCKET_OK)
@@ -579,14 +579,14 @@ namespace Zenvatix.SimplSharp.CompanionLink
                     _cmdMessageInterpreter.Dispose();
                     _cmdMessageInterpreter = null;
                 }
-                if (_csiClient != null)
+                if (_tcpClient != null)
                 {
-                    if (_csiClient.ClientStatus == SocketStatus.SOCKET_STATUS_CONNECTED) _csiClient.DisconnectFromServer();
+                    if (_tcpClient.ClientStatus == SocketStatus.SOCKET_STATUS_CONNECTED) _tcpClient.DisconnectFromServer();
                     // The handler is removed before Dispose, so a dying client cannot raise a
                     // status change into this instance.
-                    _csiClient.SocketStatusChange -= ClientSocketStatusChange;
-                    _csiClient.Dispose();
-                    _csiClient = null;
+                    _tcpClient.SocketStatusChange -= ClientSocketStatusChange;
+                    _tcpClient.Dispose();
+                    _tcpClient = null;
                 }
             }
             finally
@@ -615,11 +615,11 @@ namespace Zenvatix.SimplSharp.CompanionLink
             // buffered from an earlier socket.
             if (_atvSocketConnected)
             {
-                this._sxmPacketStream = new CPacketStream();
-                this._sxmPacketStream.FrameIsComplete(OnPacketFrame);
+                this._packetStream = new CPacketStream();
+                this._packetStream.FrameIsComplete(OnPacketFrame);
                 // Receiving is armed before the first verification frame is sent, so the Apple
                 // TV's reply is handled as soon as it arrives.
-                this._csiClient.ReceiveDataAsync(TcpSocketReceive, null);
+                this._tcpClient.ReceiveDataAsync(TcpSocketReceive, null);
 
                 StartVerification();
             }
@@ -631,7 +631,7 @@ namespace Zenvatix.SimplSharp.CompanionLink
             {
                 if (numberOfBytesReceived > 0)
                 {
-                    this._sxmPacketStream.StreamData(client.IncomingDataBuffer, numberOfBytesReceived);
+                    this._packetStream.StreamData(client.IncomingDataBuffer, numberOfBytesReceived);
                 }
             }
             catch (Exception ex)
@@ -656,7 +656,7 @@ namespace Zenvatix.SimplSharp.CompanionLink
             switch (CPacketStream.GetPacketType(packetBytes))
             {
                 case CPacketStream.CpPacketType.PV_Next:
-                    if (this._cmdInterpreter == null)
+                    if (this._pairVerify == null)
                     {
                         // A verification frame that arrives with no verifier in progress is logged
                         // and dropped.
@@ -664,16 +664,16 @@ namespace Zenvatix.SimplSharp.CompanionLink
                         break;
                     }
                     
-                    this._cmdInterpreter.ParsePairVerifyMessage(CPacketStream.GetPayload(packetBytes));
+                    this._pairVerify.ParsePairVerifyMessage(CPacketStream.GetPayload(packetBytes));
                     // The step set by ParsePairVerifyMessage decides the next action. M3 sends the
                     // next frame, Success opens the command session, and any other step is only
                     // logged and ends verification.
-                    switch (_cmdInterpreter.PvStep)
+                    switch (_pairVerify.PvStep)
                     {
                         case PairVerify.Step.M3:
                             DebugLog("Initiating verification...");
-                            var verifyM3 = this._cmdInterpreter.NextVerificationFrame();
-                            _csiClient.SendData(verifyM3, verifyM3.Length);
+                            var verifyM3 = this._pairVerify.NextVerificationFrame();
+                            _tcpClient.SendData(verifyM3, verifyM3.Length);
                             break;
                         case PairVerify.Step.Success:
                             SetAppleTvVerified(true);
@@ -682,7 +682,7 @@ namespace Zenvatix.SimplSharp.CompanionLink
                             // The command interpreter exists only after verification succeeds.
                             // Every command and status getter treats a null interpreter as "no
                             // session", so this assignment is what enables them.
-                            this._cmdMessageInterpreter = new CmdMessageInterpreter(new TcpToNetworkStreamConverter(this._csiClient), _cmdInterpreter.SessionKeys());
+                            this._cmdMessageInterpreter = new CmdMessageInterpreter(new TcpToNetworkStreamConverter(this._tcpClient), _pairVerify.SessionKeys());
                             // The handlers are attached before Initialise, so the first status
                             // messages it triggers reach subscribers.
                             _cmdMessageInterpreter.SetCurrentTextHandler(SetAppleTvCurrentText);
@@ -697,7 +697,7 @@ namespace Zenvatix.SimplSharp.CompanionLink
                             Log("Verification error. The Apple TV Identifier doesn't match the paired value.");
                             break;
                         default:
-                            Log("Verifying failed: {0}", _cmdInterpreter.PvStep);
+                            Log("Verifying failed: {0}", _pairVerify.PvStep);
                             break;
                     }
                     break;
@@ -730,9 +730,9 @@ namespace Zenvatix.SimplSharp.CompanionLink
             SetAppleTvVerified(false);
             // A new verifier is made for every connection, from the device name and the current
             // licence manifest.
-            _cmdInterpreter = new PairVerify(_atvName, _licenceManifest);
-            var verBytes = _cmdInterpreter.NextVerificationFrame();
-            this._csiClient.SendData(verBytes, verBytes.Length);
+            _pairVerify = new PairVerify(_atvName, _licenceManifest);
+            var verBytes = _pairVerify.NextVerificationFrame();
+            this._tcpClient.SendData(verBytes, verBytes.Length);
         }
 
         /// <summary>
