@@ -835,12 +835,12 @@ namespace telbetia
         /// </summary>
         private void ProcessTextInputStarted(Dictionary<string, object> content)
         {
-            object obj;
-            if (content != null && content.TryGetValue("_tiD", out obj) && obj is byte[])
+            object data;
+            if (content != null && content.TryGetValue("_tiD", out data) && data is byte[])
             {
                 try
                 {
-                    PlistDictionary textInput = BinaryPlist.Parse((byte[])obj);
+                    PlistDictionary textInput = BinaryPlist.Parse((byte[])data);
                     this.textInputData = TextInputField.GetSession(textInput);
                     this.textInputId = TextInputField.GetText(textInput);
                     this.hasTextInput = true;
@@ -875,13 +875,13 @@ namespace telbetia
         private void ProcessTextInputChanged(Dictionary<string, object> content)
         {
             byte[] session;
-            object obj;
+            object data;
             this.hasTextInput = true;
-            if (content != null && content.TryGetValue("_tiD", out obj) && obj is byte[])
+            if (content != null && content.TryGetValue("_tiD", out data) && data is byte[])
             {
                 try
                 {
-                    PlistDictionary textInput = BinaryPlist.Parse((byte[])obj);
+                    PlistDictionary textInput = BinaryPlist.Parse((byte[])data);
                     this.textInputId = TextInputField.GetText(textInput);
                     session = TextInputField.GetSession(textInput);
                     if (session != null)
@@ -911,12 +911,12 @@ namespace telbetia
         /// </summary>
         private void ProcessNowPlayingInfo(Dictionary<string, object> content)
         {
-            object obj;
-            if (content.TryGetValue("NowPlayingInfoKey", out obj) && obj != null && obj is byte[])
+            object data;
+            if (content.TryGetValue("NowPlayingInfoKey", out data) && data != null && data is byte[])
             {
                 try
                 {
-                    PlistDictionary info = BinaryPlist.Parse((byte[])obj);
+                    PlistDictionary info = BinaryPlist.Parse((byte[])data);
                     this.nowPlaying = NowPlayingInfo.Apply(this.nowPlaying, NowPlayingUpdate.Read(info));
                 }
                 catch (Exception exception)
@@ -937,13 +937,13 @@ namespace telbetia
         {
             int state;
 
-            object obj;
-            if (content.TryGetValue("state", out obj))
+            object value;
+            if (content.TryGetValue("state", out value))
             {
                 state = 0;
                 try
                 {
-                    state = int.Parse(obj.ToString());
+                    state = int.Parse(value.ToString());
                 }
                 catch (Exception exception)
                 {
@@ -1181,10 +1181,10 @@ namespace telbetia
                 message = Opack.Decode(payload) as Dictionary<string, object>;
 
                 int? requestId = null;
-                object obj;
+                object value;
                 // An _x that is present but not a boxed int is handled as an event instead of a
                 // reply.
-                if (message.TryGetValue("_x", out obj) && obj != null)
+                if (message.TryGetValue("_x", out value) && value != null)
                 {
                     requestId = message["_x"] as int?;
                     if (!requestId.HasValue)

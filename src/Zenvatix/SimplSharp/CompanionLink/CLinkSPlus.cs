@@ -277,16 +277,16 @@ namespace Zenvatix.SimplSharp.CompanionLink
         /// <summary>
         /// All seven outputs are pushed on every status report, whether or not each one changed.
         /// </summary>
-        private void OnStatusChanged(ClientStatus obj)
+        private void OnStatusChanged(ClientStatus status)
         {
-            this.UpdateUshort(this.UpdateConfigLoaded, obj.ConfigIsOk);
-            this.UpdateUshort(this.UpdateTrialModeActive, obj.InTrialMode);
-            this.UpdateUshort(this.UpdateLicenceKeyOk, obj.LicenceIsOk);
+            this.UpdateUshort(this.UpdateConfigLoaded, status.ConfigIsOk);
+            this.UpdateUshort(this.UpdateTrialModeActive, status.InTrialMode);
+            this.UpdateUshort(this.UpdateLicenceKeyOk, status.LicenceIsOk);
 
-            this.UpdateUshort(this.UpdateAppleTvFound, obj.AppleTvFound);
-            this.UpdateUshort(this.UpdateAppleTvConnected, obj.AppleTvConnected);
-            this.UpdateUshort(this.UpdateAppleTvVerified, obj.AppleTvVerified);
-            this.UpdateUshort(this.UpdateAppleTvSessionActive, obj.AppleTvActive);
+            this.UpdateUshort(this.UpdateAppleTvFound, status.AppleTvFound);
+            this.UpdateUshort(this.UpdateAppleTvConnected, status.AppleTvConnected);
+            this.UpdateUshort(this.UpdateAppleTvVerified, status.AppleTvVerified);
+            this.UpdateUshort(this.UpdateAppleTvSessionActive, status.AppleTvActive);
         }
         #endregion
 
