@@ -62,14 +62,14 @@ namespace telbetia
     {
         public static void Sign(byte[] signature, int signatureOffset, byte[] message, int messageOffset, int messageLength, byte[] privateKey, int privateKeyOffset)
         {
-            Ed25519.Sign(privateKey, privateKeyOffset, privateKey, privateKeyOffset + 32, message, messageOffset, messageLength, signature, signatureOffset);
+            Ed25519.Sign(privateKey, privateKeyOffset, privateKey, privateKeyOffset + KeyHelper.SeedSize, message, messageOffset, messageLength, signature, signatureOffset);
         }
 
         public static void CreateKeyPair(byte[] publicKey, int publicKeyOffset, byte[] privateKey, int privateKeyOffset, byte[] seed, int seedOffset)
         {
             Ed25519.GeneratePublicKey(seed, seedOffset, publicKey, publicKeyOffset);
-            Buffer.BlockCopy(seed, seedOffset, privateKey, privateKeyOffset, 32);
-            Buffer.BlockCopy(publicKey, publicKeyOffset, privateKey, privateKeyOffset + 32, 32);
+            Buffer.BlockCopy(seed, seedOffset, privateKey, privateKeyOffset, KeyHelper.SeedSize);
+            Buffer.BlockCopy(publicKey, publicKeyOffset, privateKey, privateKeyOffset + KeyHelper.SeedSize, KeyHelper.PublicKeySize);
         }
 
         /// <summary>
@@ -77,7 +77,7 @@ namespace telbetia
         /// </summary>
         public static bool Verify(byte[] signature, byte[] message, byte[] publicKey)
         {
-            return signature.Length == 64 && publicKey.Length == 32 && Ed25519.Verify(signature, 0, publicKey, 0, message, 0, message.Length);
+            return signature.Length == KeyHelper.SignatureSize && publicKey.Length == KeyHelper.PublicKeySize && Ed25519.Verify(signature, 0, publicKey, 0, message, 0, message.Length);
         }
     }
 
